@@ -1,0 +1,42 @@
+using WebApplication6.Shop.Domain;
+using WebApplication6.Shop.Infrastructure;
+using WebApplication6.Shop.Services;
+
+namespace WebApplication6.Shop.Models;
+
+/// <summary>داده‌های صفحهٔ فهرست کاتالوگ (خود‌کفایی).</summary>
+public class CatalogListViewModel
+{
+    public IReadOnlyList<CatalogProduct> Items { get; init; } = Array.Empty<CatalogProduct>();
+    public IReadOnlyDictionary<int, int> ListingCounts { get; init; } =
+        new Dictionary<int, int>();
+    /// <summary>شناسهٔ آگهی فعال فروشندهٔ جاری برای هر تنوع — کلید مشترک موجودی/قیمت.</summary>
+    public IReadOnlyDictionary<int, int> MyListingIds { get; init; } =
+        new Dictionary<int, int>();
+
+    /// <summary>
+    /// A catalogue id missing from the dictionary counts as 0 listings.
+    /// </summary>
+    public int ListingCount(int catalogId) =>
+        ListingCounts.GetValueOrDefault(catalogId);
+
+    /// <summary>
+    /// Returns 0 when the current seller has no active listing for that catalogue id.
+    /// </summary>
+    public int MyListingId(int catalogId) =>
+        MyListingIds.GetValueOrDefault(catalogId);
+    public IReadOnlyList<Category> Categories { get; init; } = Array.Empty<Category>();
+    public string? Query { get; init; }
+    public int? CategoryId { get; init; }
+    public int Page { get; init; } = 1;
+    public int PageSize { get; init; } = 24;
+    public int TotalCount { get; init; }
+
+    /// <summary>
+    /// For example, 49 items at 24 per page gives 3 pages and 0 items gives 0; a non-positive
+    /// PageSize reports 1.
+    /// </summary>
+    public int TotalPages => PageSize > 0
+        ? (int)Math.Ceiling(TotalCount / (double)PageSize)
+        : 1;
+}

@@ -21,6 +21,7 @@ public class Program
 {
     private static async Task Main(string[] args)
     {
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         var builder = WebApplication.CreateBuilder(args);
         var processLifecycle = ProcessLifecycleLog.Start(builder.Environment.ContentRootPath);
         builder.Services.AddSingleton(processLifecycle);
@@ -134,7 +135,7 @@ public class Program
         // Contexts created by the singleton factory get the singleton interceptor. This is why
         // EFSlowQueryInterceptor must not become scoped.
         builder.Services.AddDbContextFactory<ShopDbContext>((sp, options) =>
-            options.UseSqlServer(connectionString).AddInterceptors(sp.GetRequiredService<EFSlowQueryInterceptor>()),
+            options.UseNpgsql(connectionString).AddInterceptors(sp.GetRequiredService<EFSlowQueryInterceptor>()),
             ServiceLifetime.Singleton);
         // The scoped ShopDbContext is created from the factory and disposed when the request scope
         // ends.

@@ -973,7 +973,7 @@ public class AdminController : ShopControllerBase
     {
         // On failure no item comes back, and the message explains why. The success text says the
         // amount is taken from the seller's balance that can be settled.
-        var (item, message) = await _finance.RequestAsync(sellerId, amount, note, CurrentUserId!.Value, isAdmin: true, ct);
+        var (item, message) = await _finance.RequestAsync(sellerId, amount, note, CurrentUserId!.Value, byAdmin: true, ct);
         if (item != null)
         {
             Success($"درخواست تسویهٔ {amount:N0} تومانی ثبت شد و از موجودی قابل تسویه کسر شد.");
@@ -1043,7 +1043,7 @@ public class AdminController : ShopControllerBase
         }
 
         // Inactive catalog items are left out of this list. Page size is 24.
-        var (items, total) = await _catalog.SearchAsync(q, categoryId, includeInactive: false, page, 24, ct);
+        var (items, total) = await _catalog.SearchAsync(q, categoryId, onlyActive: true, page, 24, ct);
         var vm = new CatalogListViewModel
         {
             Items = items,

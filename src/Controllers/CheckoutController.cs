@@ -87,7 +87,7 @@ public class CheckoutController : ShopControllerBase
         // No explicit gateway -> show the gateway selection page instead of
         // bouncing the customer with a hidden default.
         return gateway is null
-            ? RedirectToAction("Start", "Pay", new { number = order.Id })
-            : RedirectToAction("Pay", "Pay", new { number = order.Id, gateway });
+            ? RedirectToAction("Start", "Pay", new { id = order.Id })
+            : RedirectToAction("Pay", "Pay", new { id = order.Id, gateway });
     }
 }

@@ -122,7 +122,7 @@ public class LicenseController : ShopControllerBase
         ViewBag.PaymentResult = result;
         // Gateways are offered only while the order is Pending, so a paid or otherwise closed
         // order shows no way to pay again.
-        ViewBag.Gateways = order.Status == LicenseOrderStatus.Pending
+        ViewBag.Gateways = order.Status == LicenseOrderStatus.AwaitingPayment
             ? await _payments.GetGatewayOptionsAsync(order.Amount, ct)
             : new List<GatewayOption>();
 

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.OutputCaching;
 using WebApplication6.Shop.Infrastructure;
 using WebApplication6.Shop.Models;
 using WebApplication6.Shop.Services;

@@ -46,7 +46,7 @@ public class PayController(
         ViewBag.PaymentResult = result;
         // Gateway options are offered only for pending orders and are priced from BaseAmount; any
         // other status gets an empty list.
-        ViewBag.Gateways = order.Status==OrderStatus.Pending ? await _payments.GetGatewayOptionsAsync(order.BaseAmount, ct) : [];
+        ViewBag.Gateways = order.Status==OrderStatus.AwaitingPayment ? await _payments.GetGatewayOptionsAsync(order.BaseAmount, ct) : [];
 
         // A receipt appears only once the order is paid; the celebration shows only when the
         // return result is "success".
@@ -111,7 +111,7 @@ public class PayController(
         if (order is null) return NotFound();
         // Orders that are no longer pending return to the payment page instead of starting another
         // payment.
-        if (order.Status != OrderStatus.Pending) return RedirectToAction(nameof(Start), new { id });
+        if (order.Status != OrderStatus.AwaitingPayment) return RedirectToAction(nameof(Start), new { id });
 
         // The phone comes from the user's claim, then from the database, and is an empty string
         // when neither has one.
@@ -308,7 +308,7 @@ public class PayController(
         var order = await _db.LicenseOrders.AsNoTracking().FirstOrDefaultAsync(o => o.Id == id, ct);
         // A missing or non-pending license order returns to the license page without starting a
         // payment.
-        if (order is null || order.Status != LicenseOrderStatus.Pending) return RedirectToAction("Order", "License", new { id });
+        if (order is null || order.Status != LicenseOrderStatus.AwaitingPayment) return RedirectToAction("Order", "License", new { id });
         return await StartParbadAsync(gateway, order.Amount, PaymentPurpose.License, null, order.Id, nameof(Verify), nameof(SamanVerify), $"خرید لایسنس #{order.Id}", CurrentUserPhone, ct);
     }
 

@@ -69,7 +69,7 @@ public static class ParbadConfiguration
             .ConfigureHttpContext(builder => builder.UseDefaultAspNetCore())
             .ConfigureStorage(builder => builder.UseEfCore(options =>
             {
-                options.ConfigureDbContext = db => db.UseSqlServer(connectionString);
+                options.ConfigureDbContext = db => db.UseNpgsql(connectionString);
             }));
 
         return services;

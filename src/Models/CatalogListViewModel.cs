@@ -7,11 +7,11 @@ namespace WebApplication6.Shop.Models;
 /// <summary>داده‌های صفحهٔ فهرست کاتالوگ (خود‌کفایی).</summary>
 public class CatalogListViewModel
 {
-    public IReadOnlyList<CatalogProduct> Items { get; init; } = Array.Empty<CatalogProduct>();
-    public IReadOnlyDictionary<int, int> ListingCounts { get; init; } =
+    public IReadOnlyList<CatalogProduct> Items { get; set; } = Array.Empty<CatalogProduct>();
+    public IReadOnlyDictionary<int, int> ListingCounts { get; set; } =
         new Dictionary<int, int>();
     /// <summary>شناسهٔ آگهی فعال فروشندهٔ جاری برای هر تنوع — کلید مشترک موجودی/قیمت.</summary>
-    public IReadOnlyDictionary<int, int> MyListingIds { get; init; } =
+    public IReadOnlyDictionary<int, int> MyListingIds { get; set; } =
         new Dictionary<int, int>();
 
     /// <summary>
@@ -25,12 +25,12 @@ public class CatalogListViewModel
     /// </summary>
     public int MyListingId(int catalogId) =>
         MyListingIds.GetValueOrDefault(catalogId);
-    public IReadOnlyList<Category> Categories { get; init; } = Array.Empty<Category>();
-    public string? Query { get; init; }
-    public int? CategoryId { get; init; }
-    public int Page { get; init; } = 1;
-    public int PageSize { get; init; } = 24;
-    public int TotalCount { get; init; }
+    public IReadOnlyList<Category> Categories { get; set; } = Array.Empty<Category>();
+    public string? Query { get; set; }
+    public int? CategoryId { get; set; }
+    public int Page { get; set; } = 1;
+    public int PageSize { get; set; } = 24;
+    public int TotalCount { get; set; }
 
     /// <summary>
     /// For example, 49 items at 24 per page gives 3 pages and 0 items gives 0; a non-positive

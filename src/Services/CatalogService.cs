@@ -23,7 +23,7 @@ public class CatalogProductInput
     public decimal? SuggestedPrice { get; set; }
     public decimal? UnitPriceConsumer { get; set; }
     public decimal? UnitPriceSeller { get; set; }
-    public UnitPriceDisplay UnitPriceDisplay { get; set; } = UnitPriceDisplay.Auto;
+    public UnitPriceDisplay UnitPriceDisplay { get; set; } = UnitPriceDisplay.None;
     public List<string> Gallery { get; set; } = new();
     public List<ProductSpecInput> Specs { get; set; } = new();
     public List<CatalogOptionInput> Options { get; set; } = new();

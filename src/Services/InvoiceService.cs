@@ -26,7 +26,7 @@ public class InvoiceService
     /// <summary>
     /// Only orders that have left the Pending status have an invoice.
     /// </summary>
-    public static bool HasInvoice(Order order) => order.Status != OrderStatus.Pending;
+    public static bool HasInvoice(Order order) => order.Status != OrderStatus.AwaitingPayment;
 
     public static string FileName(Order order) => "invoice-" + order.OrderNumber + ".html";
 

@@ -135,7 +135,7 @@ public class OrderService(ShopDbContext db, CartService cart, SettingsService se
     }
 
     /// <summary>Idempotent: a verified result arriving twice (callback + re-verify) must not run the side effects twice.</summary>
-    public async Task<bool> MarkPaidAsync(long orderId, PaymentGateway gateway, string refId, long? trackingNumber, CancellationToken ct = default)
+    public async Task<bool> MarkPaidAsync(long orderId, PaymentGateway gateway, string refId, long? trackingNumber = null, CancellationToken ct = default)
     {
         await using var transaction = await db.Database.BeginTransactionAsync(ct);
         // The conditional update acts as a claim. Only the caller that moves the order out of

@@ -37,33 +37,46 @@ public class PaymentLogService
         var baseQuery =
             from tx  in _db.PaymentTransactions
             where (gateway == null || tx.Gateway == gateway)
-            join o  in _db.Orders        on tx.OrderId        equals o.Id  into og
+            join o  in _db.Orders        on tx.OrderId        equals (long?)o.Id  into og
             from o  in og.DefaultIfEmpty()
-            join lo in _db.LicenseOrders on tx.LicenseOrderId equals lo.Id into log
+            join lo in _db.LicenseOrders on tx.LicenseOrderId equals (long?)lo.Id into log
             from lo in log.DefaultIfEmpty()
             join u  in _db.Users         on (o != null ? o.UserId : lo!.UserId) equals u.Id into ug
             from u  in ug.DefaultIfEmpty()
             select new { tx, o, lo, u };
 
+        // The search matches the tracking number exactly, or part of the RefId, order number,
+        // phone or name.
+        if (query.Length > 0)
+        {
+            long.TryParse(query, out var number);
+            baseQuery = baseQuery.Where(x => x.tx.TrackingNumber == number
+                || (x.tx.RefId != null && x.tx.RefId.Contains(query))
+                || (x.o != null && x.o.OrderNumber.Contains(query))
+                || (x.u != null && (x.u.Phone.Contains(query) || (x.u.DisplayName != null && x.u.DisplayName.Contains(query)))));
+        }
+
         // Apply rule-status filter in SQL, so totalCount + page match the active tab.
         switch (status)
         {
-            // A recovered transaction counts as a success whatever its Status. The Error predicate
-            // below is the exact negation, so the two tabs split every row between them. IsError
-            // in the row projection must use the same rule.
-            case PaymentLogStatusFilter.Success:
-                baseQuery = baseQuery.Where(x => x.tx.Status == "success" || x.tx.IsRecovered);
+            // A transaction not yet successful has failed once a result message is stored, and is
+            // still pending without one. Status in the row projection must use the same rule.
+            case PaymentLogStatusFilter.Successful:
+                baseQuery = baseQuery.Where(x => x.tx.IsSuccessful);
                 break;
-            case PaymentLogStatusFilter.Error:
-                baseQuery = baseQuery.Where(x => x.tx.Status != "success" && !x.tx.IsRecovered);
+            case PaymentLogStatusFilter.Failed:
+                baseQuery = baseQuery.Where(x => !x.tx.IsSuccessful && x.tx.Message != null);
+                break;
+            case PaymentLogStatusFilter.Pending:
+                baseQuery = baseQuery.Where(x => !x.tx.IsSuccessful && x.tx.Message == null);
                 break;
         }
 
         // Stats — same filter applied, computed in SQL, never touch row payloads.
         var totalCount   = await baseQuery.CountAsync(ct);
-        // This is layered on the tab filter. On the Error tab it matches nothing, so the success
-        // count is 0. On the Success tab it matches every row.
-        var successQuery = baseQuery.Where(x => x.tx.Status == "success" || x.tx.IsRecovered);
+        // This is layered on the tab filter. On the Failed and Pending tabs it matches nothing, so
+        // the success count is 0. On the Successful tab it matches every row.
+        var successQuery = baseQuery.Where(x => x.tx.IsSuccessful);
         var successCnt   = await successQuery.CountAsync(ct);
         // Casting to decimal? makes an empty set sum to null instead of throwing. The null then
         // becomes 0.
@@ -72,60 +85,42 @@ public class PaymentLogService
 
         // Page slice — order by latest first.
         var results = await baseQuery
-            .OrderByDescending(x => x.tx.TransactionDate)
+            .OrderByDescending(x => x.tx.Id)
             .Skip((page - 1) * PageSize).Take(PageSize)
             .Select(x => new PaymentLogRow
             {
-                TransactionId      = x.tx.TransactionId,
+                TrackingNumber     = x.tx.TrackingNumber,
                 Type               = x.tx.LicenseOrderId != null ? "License" : "Order",
                 Gateway            = x.tx.Gateway,
                 Amount             = x.tx.Amount,
-                Status             = x.tx.Status,
-                IsError            = x.tx.Status != "success" && !x.tx.IsRecovered,
-                TransactionDate    = x.tx.TransactionDate,
-                OrderNumber        = x.tx.LicenseOrderId != null ? (int?)x.lo.LicenseOrderNumber : (int?)x.o.OrderNumber,
-                UserName           = x.u.Name  ?? "—",
-                UserEmail          = x.u.Email ?? "—",
-                OrderStatus        = x.tx.LicenseOrderId != null ? (x.lo.Status ?? "—") : (x.o.Status ?? "—"),
-                InvoiceId          = x.tx.LicenseOrderId != null ? null : x.o.InvoiceId,
+                Status             = x.tx.IsSuccessful ? PaymentLogStatus.Successful
+                                   : x.tx.Message != null ? PaymentLogStatus.Failed : PaymentLogStatus.Pending,
+                CreatedUtc         = x.tx.CreatedUtc,
+                OrderId            = x.tx.OrderId,
+                OrderNumber        = x.o != null ? x.o.OrderNumber : null,
                 LicenseOrderId     = x.tx.LicenseOrderId,
-                AuthCode           = x.tx.AuthCode,
-                CardNumber         = x.tx.CardNumber,
-                HashedCardNumber   = x.tx.HashedCardNumber,
-                PaymentDate        = x.tx.PaymentDate,
-                IsSigned           = x.tx.IsSigned,
-                SignatureValue     = x.tx.IsSigned ? x.tx.SignatureValue : null,
-                CallbackReceivedAt = x.tx.CallbackReceivedAt,
-                ErrorMessage       = x.tx.ErrorMessage,
-                CorrelationId      = x.tx.CorrelationId,
-                IsRecovered        = x.tx.IsRecovered,
-                RecoveredAt        = x.tx.RecoveredAt,
-                RecoverySource     = x.tx.RecoverySource,
-                RawCallbackData    = x.tx.RawCallbackData,
-                Metadata           = x.tx.Metadata,
+                UserName           = x.u != null ? x.u.DisplayName ?? x.u.Phone : "—",
+                OrderStatus        = x.o != null ? x.o.Status : null,
+                LicenseOrderStatus = x.lo != null ? x.lo.Status : null,
+                RefId              = x.tx.RefId,
+                Message            = x.tx.Message,
             })
             .ToListAsync(ct);
 
-        // This is only valid because the success and error predicates are complements. With 120
-        // matching rows and 90 successes, the error count is 30.
-        var errorCnt = totalCount - successCnt;
-
-        // Map status filter → bool? for the view radio selection
-        bool? statusFilter = status switch
-        {
-            PaymentLogStatusFilter.Success => true,
-            PaymentLogStatusFilter.Error   => false,
-            _                              => null,
-        };
+        // Rows that are neither successful nor failed are pending. With 120 matching rows, 90
+        // successes and 25 failures, 5 are pending.
+        var errorCnt = await baseQuery.CountAsync(x => !x.tx.IsSuccessful && x.tx.Message != null, ct);
 
         return new PaymentLogViewModel
         {
             Query       = string.IsNullOrEmpty(query) ? null : query,
-            StatusFilter= statusFilter,
+            Status      = status,
+            Gateway     = gateway,
             Results     = results,
             TotalCount  = totalCount,
             SuccessCount= successCnt,
-            ErrorCount  = errorCnt,
+            FailedCount = errorCnt,
+            PendingCount= totalCount - successCnt - errorCnt,
             Revenue     = revenue,
             Page        = page,
             PageSize    = PageSize,

@@ -197,7 +197,7 @@ public class PaymentService
     // ----- ZarinPal (bank gateway) -----
 
     /// <summary>Opens a ZarinPal payment. Returns the redirect URL, or an error.</summary>
-    public async Task<(bool ok, string? redirectUrl, string? error)> StartZarinPalAsync(
+    public async Task<(bool Success, string? RedirectUrl, string? Message)> StartZarinPalAsync(
         PaymentPurpose purpose, long? orderId, long? licenseOrderId, decimal amount,
         string description, string? mobile, Func<long, string> callbackFor, CancellationToken ct = default)
     {
@@ -223,7 +223,7 @@ public class PaymentService
 
     /// <summary>Completes a ZarinPal callback — verifies the payment, resolving the
     /// owning transaction from the stored tracking number.</summary>
-    public async Task<(bool handled, bool success, string? refId, string? error)> CompleteZarinPalAsync(
+    public async Task<(bool Found, bool Success, string? RefId, string? Message)> CompleteZarinPalAsync(
         long trackingNumber, string? authority, string? status, CancellationToken ct = default)
     {
         var tx = await FindByTrackingAsync(trackingNumber, ct);
@@ -337,7 +337,7 @@ public class PaymentService
 
         var tracking = await CreateTrackingAsync(PaymentPurpose.Order, order.Id, null, PaymentGateway.DigiPay, order.TotalAmount, ct);
         var ticket = await _digiPay.CreatePurchaseTicketAsync(
-            cellNumber, ToRial(order.TotalAmount), tracking.TrackingNumber.ToString(CultureInfo.InvariantCulture), callbackUrl, ct: ct);
+            cellNumber, ToRial(order.TotalAmount), tracking.TrackingNumber.ToString(CultureInfo.InvariantCulture), callbackUrl, cancellationToken: ct);
 
         if (!ticket.Success || string.IsNullOrWhiteSpace(ticket.Data?.RedirectUrl))
         {
@@ -352,7 +352,7 @@ public class PaymentService
     /// Completes a DigiPay callback: verifies the purchase, marks the transaction and
     /// returns the referenced order id (resolved server-side, never from the client).
     /// </summary>
-    public async Task<(bool handled, long? orderId, string? error)> CompleteDigiPayAsync(
+    public async Task<(bool Success, long? OrderId, string? Message)> CompleteDigiPayAsync(
         string trackingCode, string? providerId, int? verifyType, CancellationToken ct = default)
     {
         // providerId carries our tracking number back from DigiPay, so it must parse as a long.
@@ -425,7 +425,7 @@ public class PaymentService
     }
 
     /// <summary>Completes a SnappPay callback: verify + settle, and marks the transaction.</summary>
-    public async Task<(bool handled, long? orderId, string? error)> CompleteSnappPayAsync(
+    public async Task<(bool Success, long? OrderId, string? Message)> CompleteSnappPayAsync(
         string? transactionId, string? state, CancellationToken ct = default)
     {
         var trackingNumber = ParseTrackingId(transactionId);
@@ -572,7 +572,7 @@ public class PaymentService
     }
 
     /// <summary>Completes a TorobPay callback: verify + settle, and marks the transaction.</summary>
-    public async Task<(bool handled, long? orderId, string? error)> CompleteTorobPayAsync(
+    public async Task<(bool Success, long? OrderId, string? Message)> CompleteTorobPayAsync(
         string? transactionId, string? state, CancellationToken ct = default)
     {
         var trackingNumber = ParseTrackingId(transactionId);

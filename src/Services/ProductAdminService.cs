@@ -25,7 +25,7 @@ public class ProductAdminService
             : null;
 
     /// <summary>ثبت یا ویرایش یک محصول. sellerId فقط برای فروشنده مقدار دارد و مالکیت ویرایش را تضمین می‌کند.</summary>
-    public async Task<(Product? Product, string? Error)> SaveAsync(ProductInput input, int? sellerId, bool isAdmin,
+    public async Task<(Product? Product, string? Error)> SaveAsync(ProductInput input, int? sellerId, bool isAdmin = false,
         CancellationToken ct = default)
     {
         // These checks run before any database access, so invalid input costs no query.
@@ -361,7 +361,7 @@ public class ProductAdminService
     }
 
     /// <summary>حذف محصول. چون OrderItem.Product را Restrict کرده، اگر در سفارشی بوده غیرفعال کن.</summary>
-    public async Task<bool> DeleteAsync(int productId, int? sellerId, bool isAdmin, CancellationToken ct = default)
+    public async Task<bool> DeleteAsync(int productId, int? sellerId, bool isAdmin = false, CancellationToken ct = default)
     {
         var query = db.Products.Where(p => p.Id == productId);
         if (!isAdmin)

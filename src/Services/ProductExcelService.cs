@@ -72,7 +72,7 @@ public class ProductExcelService
         _products = products;
     }
 
-    public async Task<byte[]> ExportAsync(int? sellerId, CancellationToken ct = default)
+    public async Task<byte[]> ExportAsync(int? sellerId = null, CancellationToken ct = default)
     {
         IQueryable<Product> query = _db.Products
             .AsNoTracking()
@@ -272,7 +272,7 @@ public class ProductExcelService
     /// The method returns counts of created and updated products, variants written, errors and
     /// warnings.
     /// </summary>
-    public async Task<ProductImportResult> ImportAsync(Stream fileStream, int? sellerId, bool isAdmin, CancellationToken ct = default)
+    public async Task<ProductImportResult> ImportAsync(Stream fileStream, int? sellerId, bool isAdmin = false, CancellationToken ct = default)
     {
         var errors = new List<string>();
         var warnings = new List<string>();

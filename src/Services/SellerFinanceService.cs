@@ -136,7 +136,7 @@ public class SellerFinanceService
     /// Single seller row, computed the same way as the full income report.
     /// </summary>
     public async Task<SellerIncomeRow> GetSellerIncomeAsync(
-        int sellerId, DateTime? fromUtc, DateTime? toUtc, CancellationToken ct = default)
+        int sellerId, DateTime? fromUtc = null, DateTime? toUtc = null, CancellationToken ct = default)
     {
         var rows = await GetIncomeAsync(fromUtc, toUtc, sellerId, ct);
         // The seller filter leaves at most one row in the list.
@@ -195,7 +195,7 @@ public class SellerFinanceService
     // ------------------------------------------------------------------
 
     public async Task<(IReadOnlyList<SettlementRow> Rows, int Total, decimal SumShown)> SearchSettlementsAsync(
-        int? sellerId, SettlementStatus? status, int page, int pageSize, CancellationToken ct = default)
+        int? sellerId, SettlementStatus? status = null, int page = 1, int pageSize = 50, CancellationToken ct = default)
     {
         var q = _db.SellerSettlements.AsNoTracking();
         if (sellerId.HasValue) q = q.Where(s => s.SellerId == sellerId.Value);
@@ -252,7 +252,7 @@ public class SellerFinanceService
     /// or cancellation gives it back.
     /// </summary>
     public async Task<(SellerSettlement? Settlement, string? Error)> RequestAsync(
-        int sellerId, decimal amount, string? note, int requestedByUserId, bool byAdmin,
+        int sellerId, decimal amount, string? note, int requestedByUserId, bool byAdmin = false,
         CancellationToken ct = default)
     {
         // Zero and negative amounts are refused before any database work.

@@ -67,11 +67,11 @@ public class SettingsService
     public Task<string> GetSiteNameAsync(CancellationToken ct = default)
         => GetAsync(Keys.SiteName, DefaultSiteName, ct);
 
-    public async Task<bool> GetBoolAsync(string key, bool fallback = false, CancellationToken ct = default)
+    public async Task<bool> GetBoolAsync(string key, bool defaultValue = false, CancellationToken ct = default)
     {
         var v = await GetAsync(key, ct);
         // Only "true" or "false" in any casing parse. Values like "1" or "yes" fall back.
-        return bool.TryParse(v, out var b) ? b : fallback;
+        return bool.TryParse(v, out var b) ? b : defaultValue;
     }
 
     public async Task<decimal> GetDecimalAsync(string key, decimal fallback = 0, CancellationToken ct = default)

@@ -1,0 +1,33 @@
+using Microsoft.EntityFrameworkCore;
+using WebApplication6.Shop.Domain;
+
+namespace WebApplication6.Shop.Data;
+
+public class ShopDbContext(DbContextOptions<ShopDbContext> options) : DbContext(options)
+{
+    public DbSet<ShopUser> Users => Set<ShopUser>();
+    public DbSet<UserAddress> Addresses => Set<UserAddress>();
+    public DbSet<Seller> Sellers => Set<Seller>();
+    public DbSet<SellerSettlement> SellerSettlements => Set<SellerSettlement>();
+    public DbSet<Category> Categories => Set<Category>();
+    public DbSet<Product> Products => Set<Product>();
+    public DbSet<ProductVariant> ProductVariants => Set<ProductVariant>();
+    public DbSet<CatalogProduct> CatalogProducts => Set<CatalogProduct>();
+    public DbSet<CartItem> CartItems => Set<CartItem>();
+    public DbSet<Coupon> Coupons => Set<Coupon>();
+    public DbSet<CouponUsage> CouponUsages => Set<CouponUsage>();
+    public DbSet<DeliveryWindow> DeliveryWindows => Set<DeliveryWindow>();
+    public DbSet<Order> Orders => Set<Order>();
+    public DbSet<OrderItem> OrderItems => Set<OrderItem>();
+    public DbSet<SellerOrder> SellerOrders => Set<SellerOrder>();
+    public DbSet<PaymentTransaction> PaymentTransactions => Set<PaymentTransaction>();
+    public DbSet<ProductReview> ProductReviews => Set<ProductReview>();
+    public DbSet<ContentPage> ContentPages => Set<ContentPage>();
+    public DbSet<ContactMessage> ContactMessages => Set<ContactMessage>();
+    public DbSet<Slider> Sliders => Set<Slider>();
+    public DbSet<FooterWidget> FooterWidgets => Set<FooterWidget>();
+    public DbSet<SiteSetting> SiteSettings => Set<SiteSetting>();
+    public DbSet<LicensePlan> LicensePlans => Set<LicensePlan>();
+    public DbSet<LicenseOrder> LicenseOrders => Set<LicenseOrder>();
+    public DbSet<IssuedLicense> IssuedLicenses => Set<IssuedLicense>();
+}

@@ -12,7 +12,7 @@ using WebApplication6.Shop.Data;
 namespace WebApplication6.Shop.Data.Migrations
 {
     [DbContext(typeof(ShopDbContext))]
-    [Migration("20261214145312_InitialCreate")]
+    [Migration("20261214153639_InitialCreate")]
     partial class InitialCreate
     {
         /// <inheritdoc />
@@ -601,7 +601,6 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("text");
 
                     b.Property<string>("City")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int?>("CouponId")
@@ -654,11 +653,9 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("bigint");
 
                     b.Property<string>("PostalCode")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Province")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("ReceiverName")
@@ -1328,7 +1325,6 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("text");
 
                     b.Property<string>("Title")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -1349,7 +1345,6 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("text");
 
                     b.Property<string>("City")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime>("CreatedUtc")
@@ -1373,11 +1368,9 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("text");
 
                     b.Property<string>("PostalCode")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Province")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int?>("ShopUserId")

@@ -598,7 +598,6 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("text");
 
                     b.Property<string>("City")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int?>("CouponId")
@@ -651,11 +650,9 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("bigint");
 
                     b.Property<string>("PostalCode")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Province")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("ReceiverName")
@@ -1325,7 +1322,6 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("text");
 
                     b.Property<string>("Title")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -1346,7 +1342,6 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("text");
 
                     b.Property<string>("City")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime>("CreatedUtc")
@@ -1370,11 +1365,9 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("text");
 
                     b.Property<string>("PostalCode")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Province")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<int?>("ShopUserId")

@@ -114,6 +114,8 @@ public sealed class ShopApp : WebApplicationFactory<Program>
         controller.ControllerContext = new ControllerContext(context);
         controller.TempData = scope.ServiceProvider.GetRequiredService<ITempDataDictionaryFactory>().GetTempData(http);
         controller.Url = scope.ServiceProvider.GetRequiredService<Microsoft.AspNetCore.Mvc.Routing.IUrlHelperFactory>().GetUrlHelper(context);
+        // Services that read the current request (Parbad, SyberexAuthService) see this one.
+        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = http;
         return new ControllerCall<T>(controller, scope);
     }
 }

@@ -35,51 +35,35 @@ public class ZarinPalGatewayOptions
 }
 
 /// <summary>Section "DigiPay": OAuth client and user of the business account.</summary>
-public class DigiPayOptions
+public class DigiPayOptions : ProviderClientOptions
 {
-    public string BaseUrl { get; set; } = "";
-    public string ClientId { get; set; } = "";
-    public string ClientSecret { get; set; } = "";
-    public string UserName { get; set; } = "";
-    public string Password { get; set; } = "";
-
     /// <summary>Ticket type sent with the ticket and used for verify when the callback has none (11 = UPG).</summary>
     public int TicketType { get; set; } = 11;
-
-    public bool IsConfigured =>
-        !string.IsNullOrWhiteSpace(BaseUrl) && !string.IsNullOrWhiteSpace(ClientId) &&
-        !string.IsNullOrWhiteSpace(ClientSecret) && !string.IsNullOrWhiteSpace(UserName) &&
-        !string.IsNullOrWhiteSpace(Password);
 }
 
 /// <summary>Section "SnappPay": OAuth client and merchant user.</summary>
-public class SnappPayOptions
+public class SnappPayOptions : ProviderClientOptions
 {
-    public string BaseUrl { get; set; } = "";
-    public string ClientId { get; set; } = "";
-    public string ClientSecret { get; set; } = "";
-    public string UserName { get; set; } = "";
-    public string Password { get; set; } = "";
     public string[] ForcedPaymentMethodTypes { get; set; } = [];
     public int CommissionType { get; set; } = 100;
-
-    public bool IsConfigured =>
-        !string.IsNullOrWhiteSpace(BaseUrl) && !string.IsNullOrWhiteSpace(ClientId) &&
-        !string.IsNullOrWhiteSpace(ClientSecret) && !string.IsNullOrWhiteSpace(UserName) &&
-        !string.IsNullOrWhiteSpace(Password);
 }
 
 /// <summary>Section "TorobPay": OAuth client and merchant user, and the credit amount range.</summary>
-public class TorobPayOptions
+public class TorobPayOptions : ProviderClientOptions
+{
+    public int CommissionType { get; set; } = 100;
+    public long MinimumAmountRial { get; set; } = 1_000_000;
+    public long MaximumAmountRial { get; set; } = 1_000_000_000;
+}
+
+/// <summary>The provider's API address, its OAuth client and the merchant user.</summary>
+public abstract class ProviderClientOptions
 {
     public string BaseUrl { get; set; } = "";
     public string ClientId { get; set; } = "";
     public string ClientSecret { get; set; } = "";
     public string UserName { get; set; } = "";
     public string Password { get; set; } = "";
-    public int CommissionType { get; set; } = 100;
-    public long MinimumAmountRial { get; set; } = 1_000_000;
-    public long MaximumAmountRial { get; set; } = 1_000_000_000;
 
     public bool IsConfigured =>
         !string.IsNullOrWhiteSpace(BaseUrl) && !string.IsNullOrWhiteSpace(ClientId) &&

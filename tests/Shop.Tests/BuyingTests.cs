@@ -154,7 +154,9 @@ public class BuyingTests(ShopApp app)
         Assert.Contains("name=\"addressId\" value=\"" + shop.AddressId + "\"", html);
         Assert.Contains(window.Title, html);
         Assert.Contains("value=\"Mellat\"", html);
-        Assert.Contains("value=\"ZarinPal\"", html);
+        // The installment providers come from the settings and their stand-in's answers.
+        foreach (var gateway in new[] { "ZarinPal", "DigiPay", "SnappPay", "TorobPay" })
+            Assert.Contains($"value=\"{gateway}\"", html);
         Assert.Contains("/Account/SaveAddress", html);
 
         var date = DateTime.Today.AddDays(2);

@@ -1,7 +1,3 @@
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Text;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Options;
 using WebApplication6.Shop.Options;
@@ -91,10 +87,6 @@ public class SnappPayUpdateRequest
 public class SnappPayService : ISnappPayService
 {
     private const string Name = "اسنپ‌پی";
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
-    {
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
-    };
 
     private readonly HttpClient _http;
     private readonly SnappPayOptions _options;
@@ -133,93 +125,9 @@ public class SnappPayService : ISnappPayService
     public Task<SnappPayServiceResult<SnappPayTransactionResponse>> UpdateAsync(SnappPayUpdateRequest request, CancellationToken cancellationToken = default)
         => SendAsync<SnappPayTransactionResponse>(HttpMethod.Post, "/api/online/payment/v1/update", request, cancellationToken);
 
-    private sealed class Envelope<T>
-    {
-        public bool Successful { get; set; }
-        public T? Response { get; set; }
-        public ErrorData? ErrorData { get; set; }
-    }
-
-    private sealed class ErrorData
-    {
-        public int ErrorCode { get; set; }
-        public string? Message { get; set; }
-    }
-
-    private sealed class TokenResponse
-    {
-        [JsonPropertyName("access_token")] public string? AccessToken { get; set; }
-    }
-
-    private static SnappPayServiceResult<T> Fail<T>(string? message)
-        => new() { Success = false, Message = message ?? $"درخواست {Name} ناموفق بود." };
-
     private async Task<SnappPayServiceResult<T>> SendAsync<T>(HttpMethod method, string path, object? body, CancellationToken ct)
     {
-        if (!IsConfigured) return Fail<T>($"درگاه {Name} پیکربندی نشده است.");
-        var baseUrl = _options.BaseUrl.TrimEnd('/');
-        try
-        {
-            // A fresh access token per call: the token call is cheap and nothing stale is kept.
-            using var tokenRequest = new HttpRequestMessage(HttpMethod.Post, baseUrl + "/api/online/v1/oauth/token")
-            {
-                Content = new FormUrlEncodedContent(new Dictionary<string, string>
-                {
-                    ["grant_type"] = "password",
-                    ["scope"] = "online-merchant",
-                    ["username"] = _options.UserName,
-                    ["password"] = _options.Password
-                })
-            };
-            tokenRequest.Headers.Authorization = new AuthenticationHeaderValue("Basic",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(_options.ClientId + ":" + _options.ClientSecret)));
-            using var tokenResponse = await _http.SendAsync(tokenRequest, ct);
-            var tokenText = await tokenResponse.Content.ReadAsStringAsync(ct);
-            var accessToken = tokenResponse.IsSuccessStatusCode ? TryRead<TokenResponse>(tokenText)?.AccessToken : null;
-            if (string.IsNullOrWhiteSpace(accessToken))
-            {
-                _logger.LogWarning("{Provider} token failed: {Status}", nameof(SnappPayService), tokenResponse.StatusCode);
-                return Fail<T>($"ورود به {Name} ناموفق بود (کد {(int)tokenResponse.StatusCode}).");
-            }
-
-            using var request = new HttpRequestMessage(method, baseUrl + path);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-            if (body is not null) request.Content = JsonContent.Create(body, body.GetType(), options: Json);
-            using var response = await _http.SendAsync(request, ct);
-            var text = await response.Content.ReadAsStringAsync(ct);
-            var envelope = TryRead<Envelope<T>>(text);
-            if (envelope is null)
-            {
-                _logger.LogWarning("{Provider} {Path} answered {Status} with an unreadable body", nameof(SnappPayService), path, response.StatusCode);
-                return Fail<T>(response.IsSuccessStatusCode
-                    ? $"پاسخ {Name} قابل خواندن نبود."
-                    : $"{Name} با کد {(int)response.StatusCode} پاسخ داد.");
-            }
-
-            if (!response.IsSuccessStatusCode || !envelope.Successful || envelope.Response is null)
-            {
-                _logger.LogWarning("{Provider} {Path} failed: {Status} {Code} {Message}", nameof(SnappPayService), path,
-                    response.StatusCode, envelope.ErrorData?.ErrorCode, envelope.ErrorData?.Message);
-                return Fail<T>(envelope.ErrorData?.Message ?? $"{Name} با کد {(int)response.StatusCode} پاسخ داد.");
-            }
-
-            return new SnappPayServiceResult<T> { Success = true, Data = envelope.Response };
-        }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
-        {
-            _logger.LogWarning("{Provider} {Path} timed out", nameof(SnappPayService), path);
-            return Fail<T>($"پاسخ {Name} دیر رسید.");
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            _logger.LogError(ex, "{Provider} {Path} failed", nameof(SnappPayService), path);
-            return Fail<T>($"ارتباط با {Name} برقرار نشد.");
-        }
-    }
-
-    private static TResult? TryRead<TResult>(string text) where TResult : class
-    {
-        try { return JsonSerializer.Deserialize<TResult>(text, Json); }
-        catch (JsonException) { return null; }
+        var (success, data, message) = await OnlinePaymentApi.SendAsync<T>(_http, _options, Name, _logger, method, path, body, ct);
+        return new SnappPayServiceResult<T> { Success = success, Data = data, Message = message };
     }
 }

@@ -1,7 +1,5 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Options;
 using WebApplication6.Shop.Options;
@@ -47,11 +45,6 @@ public class DigiPayBasketItemDto
 /// </summary>
 public class DigiPayService : IDigiPayService
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
-    {
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
-    };
-
     private readonly HttpClient _http;
     private readonly DigiPayOptions _options;
     private readonly ILogger<DigiPayService> _logger;
@@ -89,11 +82,6 @@ public class DigiPayService : IDigiPayService
         public string? Message { get; set; }
     }
 
-    private sealed class TokenResponse
-    {
-        [JsonPropertyName("access_token")] public string? AccessToken { get; set; }
-    }
-
     private static DigiPayServiceResult<T> Fail<T>(string? message)
         => new() { Success = false, Message = message ?? "درخواست دیجی‌پی ناموفق بود." };
 
@@ -103,35 +91,22 @@ public class DigiPayService : IDigiPayService
         var baseUrl = _options.BaseUrl.TrimEnd('/');
         try
         {
-            using var tokenRequest = new HttpRequestMessage(HttpMethod.Post, baseUrl + "/digipay/api/oauth/token")
+            var (accessToken, tokenStatus) = await OnlinePaymentApi.RequestTokenAsync(_http, _options, baseUrl + "/digipay/api/oauth/token", null, ct);
+            if (accessToken is null)
             {
-                Content = new FormUrlEncodedContent(new Dictionary<string, string>
-                {
-                    ["grant_type"] = "password",
-                    ["username"] = _options.UserName,
-                    ["password"] = _options.Password
-                })
-            };
-            tokenRequest.Headers.Authorization = new AuthenticationHeaderValue("Basic",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(_options.ClientId + ":" + _options.ClientSecret)));
-            using var tokenResponse = await _http.SendAsync(tokenRequest, ct);
-            var tokenText = await tokenResponse.Content.ReadAsStringAsync(ct);
-            var accessToken = tokenResponse.IsSuccessStatusCode ? TryRead<TokenResponse>(tokenText)?.AccessToken : null;
-            if (string.IsNullOrWhiteSpace(accessToken))
-            {
-                _logger.LogWarning("DigiPay token failed: {Status}", tokenResponse.StatusCode);
-                return Fail<T>($"ورود به دیجی‌پی ناموفق بود (کد {(int)tokenResponse.StatusCode}).");
+                _logger.LogWarning("DigiPay token failed: {Status}", tokenStatus);
+                return Fail<T>($"ورود به دیجی‌پی ناموفق بود (کد {(int)tokenStatus}).");
             }
 
             using var request = new HttpRequestMessage(HttpMethod.Post, baseUrl + path)
             {
-                Content = JsonContent.Create(body, body.GetType(), options: Json)
+                Content = JsonContent.Create(body, body.GetType(), options: OnlinePaymentApi.Json)
             };
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             using var response = await _http.SendAsync(request, ct);
             var text = await response.Content.ReadAsStringAsync(ct);
-            var data = TryRead<T>(text);
-            var result = TryRead<Wrapper>(text)?.Result;
+            var data = OnlinePaymentApi.TryRead<T>(text);
+            var result = OnlinePaymentApi.TryRead<Wrapper>(text)?.Result;
             if (data is null || result is null)
             {
                 _logger.LogWarning("DigiPay {Path} answered {Status} with an unreadable body", path, response.StatusCode);
@@ -163,11 +138,5 @@ public class DigiPayService : IDigiPayService
     private sealed class Wrapper
     {
         public ResultInfo? Result { get; set; }
-    }
-
-    private static TResult? TryRead<TResult>(string text) where TResult : class
-    {
-        try { return JsonSerializer.Deserialize<TResult>(text, Json); }
-        catch (JsonException) { return null; }
     }
 }

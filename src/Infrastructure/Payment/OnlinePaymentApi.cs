@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
@@ -10,11 +11,12 @@ namespace WebApplication6.Shop.Infrastructure.Payment;
 /// <summary>
 /// The HTTP side that SnappPay and TorobPay share: an OAuth password-grant token, then the
 /// /api/online/... call, whose answer comes in the envelope {successful, response, errorData}.
-/// Never throws for a configuration gap, HTTP error, timeout or unreadable body.
+/// Never throws for a configuration gap, HTTP error, timeout or unreadable body. DigiPay uses
+/// its token request and JSON reading too.
 /// </summary>
 internal static class OnlinePaymentApi
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
     };
@@ -27,25 +29,11 @@ internal static class OnlinePaymentApi
         try
         {
             // A fresh access token per call: the token call is cheap and nothing stale is kept.
-            using var tokenRequest = new HttpRequestMessage(HttpMethod.Post, baseUrl + "/api/online/v1/oauth/token")
+            var (accessToken, tokenStatus) = await RequestTokenAsync(http, options, baseUrl + "/api/online/v1/oauth/token", "online-merchant", ct);
+            if (accessToken is null)
             {
-                Content = new FormUrlEncodedContent(new Dictionary<string, string>
-                {
-                    ["grant_type"] = "password",
-                    ["scope"] = "online-merchant",
-                    ["username"] = options.UserName,
-                    ["password"] = options.Password
-                })
-            };
-            tokenRequest.Headers.Authorization = new AuthenticationHeaderValue("Basic",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(options.ClientId + ":" + options.ClientSecret)));
-            using var tokenResponse = await http.SendAsync(tokenRequest, ct);
-            var tokenText = await tokenResponse.Content.ReadAsStringAsync(ct);
-            var accessToken = tokenResponse.IsSuccessStatusCode ? TryRead<TokenResponse>(tokenText)?.AccessToken : null;
-            if (string.IsNullOrWhiteSpace(accessToken))
-            {
-                logger.LogWarning("{Provider} token failed: {Status}", name, tokenResponse.StatusCode);
-                return Fail<T>($"ورود به {name} ناموفق بود (کد {(int)tokenResponse.StatusCode}).");
+                logger.LogWarning("{Provider} token failed: {Status}", name, tokenStatus);
+                return Fail<T>($"ورود به {name} ناموفق بود (کد {(int)tokenStatus}).");
             }
 
             using var request = new HttpRequestMessage(method, baseUrl + path);
@@ -102,9 +90,32 @@ internal static class OnlinePaymentApi
         [JsonPropertyName("access_token")] public string? AccessToken { get; set; }
     }
 
+    /// <summary>
+    /// OAuth password grant with the client id and secret as Basic credentials; also DigiPay's.
+    /// The token is null when the call failed or its body has none.
+    /// </summary>
+    public static async Task<(string? AccessToken, HttpStatusCode Status)> RequestTokenAsync(HttpClient http,
+        ProviderClientOptions options, string tokenUrl, string? scope, CancellationToken ct)
+    {
+        var form = new Dictionary<string, string>
+        {
+            ["grant_type"] = "password",
+            ["username"] = options.UserName,
+            ["password"] = options.Password
+        };
+        if (scope is not null) form["scope"] = scope;
+        using var tokenRequest = new HttpRequestMessage(HttpMethod.Post, tokenUrl) { Content = new FormUrlEncodedContent(form) };
+        tokenRequest.Headers.Authorization = new AuthenticationHeaderValue("Basic",
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(options.ClientId + ":" + options.ClientSecret)));
+        using var tokenResponse = await http.SendAsync(tokenRequest, ct);
+        var tokenText = await tokenResponse.Content.ReadAsStringAsync(ct);
+        var accessToken = tokenResponse.IsSuccessStatusCode ? TryRead<TokenResponse>(tokenText)?.AccessToken : null;
+        return (string.IsNullOrWhiteSpace(accessToken) ? null : accessToken, tokenResponse.StatusCode);
+    }
+
     private static (bool Success, T? Data, string? Message) Fail<T>(string message) => (false, default, message);
 
-    private static TResult? TryRead<TResult>(string text) where TResult : class
+    public static TResult? TryRead<TResult>(string text) where TResult : class
     {
         try { return JsonSerializer.Deserialize<TResult>(text, Json); }
         catch (JsonException) { return null; }

@@ -30,4 +30,17 @@ public class ShopDbContext(DbContextOptions<ShopDbContext> options) : DbContext(
     public DbSet<LicensePlan> LicensePlans => Set<LicensePlan>();
     public DbSet<LicenseOrder> LicenseOrders => Set<LicenseOrder>();
     public DbSet<IssuedLicense> IssuedLicenses => Set<IssuedLicense>();
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        modelBuilder.HasPostgresExtension("citext");
+        modelBuilder.Entity<ShopUser>().HasMany(u => u.Addresses).WithOne().HasForeignKey(a => a.UserId);
+    }
+
+    /// <summary>
+    /// The code was written for SQL Server, whose default collation ignores letter case: text
+    /// columns are citext, so its comparisons and searches ignore it here too.
+    /// </summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        => configurationBuilder.Properties<string>().HaveColumnType("citext");
 }

@@ -140,6 +140,11 @@ public class AccountTests(ShopApp app)
         Assert.Equal([first, second], left.Select(a => a.Id));
         Assert.Equal([false, true], left.Select(a => a.IsDefault));
         Assert.Equal("خانه", left[0].Title);
+
+        await using var profile = app.Controller<AccountController>(user, "Profile");
+        html = await Render(profile, await profile.Controller.Profile(default));
+        Assert.Contains("2 آدرس ذخیره‌شده", html);
+        Assert.Contains("پیش‌فرض: کار جدید — تهران", html);
     }
 
     [Fact]

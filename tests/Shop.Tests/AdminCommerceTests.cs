@@ -170,7 +170,7 @@ public class AdminCommerceTests(ShopApp app)
     [Fact]
     public async Task Catalog_items_are_edited_deactivated_and_deleted()
     {
-        var title = ShopApp.Unique("مرجع");
+        var title = ShopApp.Unique("مرجع Ref");
         await using var call = await AdminAsync("EditCatalogProduct");
         await call.Controller.EditCatalogProduct(new CatalogProductFormModel
         {
@@ -183,7 +183,8 @@ public class AdminCommerceTests(ShopApp app)
         Assert.Contains("value=\"چوب\"", html);
         await call.Controller.EditCatalogProduct(new CatalogProductFormModel { Id = id, Title = title + " ۲", IsActive = true }, null, default);
 
-        html = await Render(call.Action("Catalog"), await call.Controller.Catalog(title, null, 1, default));
+        // The search ignores letter case.
+        html = await Render(call.Action("Catalog"), await call.Controller.Catalog(title.ToLowerInvariant(), null, 1, default));
         Assert.Contains(title + " ۲", html);
         Assert.Contains("action=\"/Admin/SetCatalogActive\"", html);
 

@@ -74,6 +74,11 @@ public class AdminSiteTests(ShopApp app)
     {
         var admin = await app.AddUserAsync(isAdmin: true);
         var user = await app.AddUserAsync(name: "کاربر عادی");
+        await app.WithDbAsync(db =>
+        {
+            db.Addresses.Add(new UserAddress { UserId = user.Id, Title = "نشانی خانه", FullName = "گیرنده", AddressLine = "خیابان یک" });
+            return db.SaveChangesAsync();
+        });
         await using (var call = Call(admin, "SetUserAdmin"))
         {
             await call.Controller.SetUserAdmin(user.Id, true, null, default);
@@ -91,6 +96,7 @@ public class AdminSiteTests(ShopApp app)
         Assert.Contains("نام تازه", html);
         html = await PageAsync(admin, "UserDetails", c => c.UserDetails(user.Id, default));
         Assert.Contains(user.Phone, html);
+        Assert.Contains("نشانی خانه — ", html);
         Assert.Contains("فعال کردن حساب", html);
     }
 

@@ -116,6 +116,19 @@ public class StorefrontTests(ShopApp app)
     }
 
     [Fact]
+    public async Task Search_ignores_letter_case_in_title_brand_and_sku()
+    {
+        var word = ShopApp.Unique("Galaxy");
+        var product = new Product { Title = "Samsung " + word, Brand = "Brand" + word, Sku = "SKU-" + word, Slug = ShopApp.Unique("p"), Price = 5000, Stock = 1 };
+        await app.WithDbAsync(db => { db.Products.Add(product); return db.SaveChangesAsync(); });
+        await InvalidateAsync();
+
+        await using var call = app.Controller<ProductsController>();
+        foreach (var term in new[] { "samsung " + word.ToLowerInvariant(), "brand" + word.ToLowerInvariant(), "sku-" + word.ToLowerInvariant() })
+            Assert.Equal([product.Title], Titles(await call.Controller.Index(term, null)));
+    }
+
+    [Fact]
     public async Task An_approved_sellers_shop_lists_only_its_products_and_others_are_404()
     {
         var word = ShopApp.Unique("shopword");

@@ -12,7 +12,7 @@ using WebApplication6.Shop.Data;
 namespace WebApplication6.Shop.Data.Migrations
 {
     [DbContext(typeof(ShopDbContext))]
-    [Migration("20261214153639_InitialCreate")]
+    [Migration("20261214170200_InitialCreate")]
     partial class InitialCreate
     {
         /// <inheritdoc />
@@ -23,6 +23,7 @@ namespace WebApplication6.Shop.Data.Migrations
                 .HasAnnotation("ProductVersion", "10.0.15")
                 .HasAnnotation("Relational:MaxIdentifierLength", 63);
 
+            NpgsqlModelBuilderExtensions.HasPostgresExtension(modelBuilder, "citext");
             NpgsqlModelBuilderExtensions.UseIdentityByDefaultColumns(modelBuilder);
 
             modelBuilder.Entity("WebApplication6.Shop.Domain.CartItem", b =>
@@ -66,7 +67,7 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Brand")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("CategoryId")
                         .HasColumnType("integer");
@@ -75,29 +76,29 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Description")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsActive")
                         .HasColumnType("boolean");
 
                     b.Property<string>("MainImageUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("MinOrderQuantity")
                         .HasColumnType("integer");
 
                     b.Property<string>("ShortDescription")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Sku")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal?>("SuggestedPrice")
                         .HasColumnType("numeric");
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal?>("UnitPriceConsumer")
                         .HasColumnType("numeric");
@@ -134,7 +135,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Url")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -156,14 +157,14 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("integer");
 
                     b.Property<string>("Value")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -185,14 +186,14 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("integer");
 
                     b.Property<string>("Value")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -210,17 +211,17 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("IconEmoji")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("ImageUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsActive")
                         .HasColumnType("boolean");
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("ParentId")
                         .HasColumnType("integer");
@@ -230,7 +231,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Slug")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("integer");
@@ -254,27 +255,27 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Email")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("IpAddress")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsRead")
                         .HasColumnType("boolean");
 
                     b.Property<string>("Message")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Phone")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Subject")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("UserId")
                         .HasColumnType("integer");
@@ -294,7 +295,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Body")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsPublished")
                         .HasColumnType("boolean");
@@ -303,21 +304,21 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("boolean");
 
                     b.Property<string>("MetaDescription")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("ShowInFooter")
                         .HasColumnType("boolean");
 
                     b.Property<string>("Slug")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("integer");
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("UpdatedUtc")
                         .HasColumnType("timestamp without time zone");
@@ -337,7 +338,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Code")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime?>("ExpiresUtc")
                         .HasColumnType("timestamp without time zone");
@@ -364,7 +365,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Title")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("UsageLimit")
                         .HasColumnType("integer");
@@ -430,7 +431,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -447,7 +448,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("HtmlCode")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsActive")
                         .HasColumnType("boolean");
@@ -457,7 +458,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -476,14 +477,14 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("CustomerPhone")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("Days")
                         .HasColumnType("integer");
 
                     b.Property<string>("Domain")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("ExpiresUtc")
                         .HasColumnType("timestamp without time zone");
@@ -493,10 +494,10 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Key")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Note")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<long?>("OrderId")
                         .HasColumnType("bigint");
@@ -521,21 +522,21 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("CustomerName")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("CustomerPhone")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("Days")
                         .HasColumnType("integer");
 
                     b.Property<string>("Domain")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("LicenseKey")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime?>("PaidUtc")
                         .HasColumnType("timestamp without time zone");
@@ -581,7 +582,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -598,10 +599,10 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("AddressLine")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("City")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("CouponId")
                         .HasColumnType("integer");
@@ -613,7 +614,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("DeliveryWindowTitle")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal>("DiscountAmount")
                         .HasColumnType("numeric");
@@ -637,34 +638,34 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("double precision");
 
                     b.Property<string>("Note")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("OrderNumber")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime?>("PaidUtc")
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("PaymentRefId")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<long?>("PaymentTrackingNumber")
                         .HasColumnType("bigint");
 
                     b.Property<string>("PostalCode")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Province")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("ReceiverName")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("ReceiverPhone")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal>("ShippingCost")
                         .HasColumnType("numeric");
@@ -697,7 +698,7 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
 
                     b.Property<string>("ImageUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<long>("OrderId")
                         .HasColumnType("bigint");
@@ -713,7 +714,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal>("TotalPrice")
                         .HasColumnType("numeric");
@@ -725,7 +726,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("VariantLabel")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -760,19 +761,19 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("bigint");
 
                     b.Property<string>("Message")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<long?>("OrderId")
                         .HasColumnType("bigint");
 
                     b.Property<string>("PaymentToken")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("Purpose")
                         .HasColumnType("integer");
 
                     b.Property<string>("RefId")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<long>("TrackingNumber")
                         .HasColumnType("bigint");
@@ -791,7 +792,7 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Brand")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("CatalogProductId")
                         .HasColumnType("integer");
@@ -806,7 +807,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Description")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime?>("DiscountEndUtc")
                         .HasColumnType("timestamp without time zone");
@@ -827,7 +828,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("MainImageUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("MinOrderQuantity")
                         .HasColumnType("integer");
@@ -848,14 +849,14 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("numeric");
 
                     b.Property<string>("ShortDescription")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Sku")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Slug")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SoldCount")
                         .HasColumnType("integer");
@@ -865,7 +866,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal?>("UnitPriceConsumer")
                         .HasColumnType("numeric");
@@ -907,7 +908,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Url")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -926,7 +927,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Comment")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("CreatedUtc")
                         .HasColumnType("timestamp without time zone");
@@ -947,7 +948,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("RejectionReason")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("ReviewedByUserId")
                         .HasColumnType("integer");
@@ -982,7 +983,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("ProductId")
                         .HasColumnType("integer");
@@ -992,7 +993,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Value")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -1011,11 +1012,11 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("AttributeName")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("AttributeValue")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsActive")
                         .HasColumnType("boolean");
@@ -1027,7 +1028,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Sku")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("integer");
@@ -1051,7 +1052,7 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Address")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime?>("ApprovedUtc")
                         .HasColumnType("timestamp without time zone");
@@ -1060,10 +1061,10 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("numeric");
 
                     b.Property<string>("BusinessLicenseUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("City")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal?>("CommissionPercent")
                         .HasColumnType("numeric");
@@ -1072,41 +1073,41 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Description")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Iban")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("LogoUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal>("MinOrderAmount")
                         .HasColumnType("numeric");
 
                     b.Property<string>("NationalId")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("OwnerName")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Phone")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("PostalCode")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Province")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("RejectionReason")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("ShopName")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("Status")
                         .HasColumnType("integer");
@@ -1153,13 +1154,13 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("SellerName")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime?>("ShippedUtc")
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("ShippingCarrier")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal>("ShippingCost")
                         .HasColumnType("numeric");
@@ -1174,7 +1175,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("numeric");
 
                     b.Property<string>("TrackingCode")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -1194,19 +1195,19 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("AdminNote")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal>("Amount")
                         .HasColumnType("numeric");
 
                     b.Property<string>("BankTrackingCode")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("CreatedUtc")
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Iban")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("ProcessedByUserId")
                         .HasColumnType("integer");
@@ -1215,7 +1216,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("RequestNote")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("RequestedByAdmin")
                         .HasColumnType("boolean");
@@ -1248,13 +1249,13 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("AvatarUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("CreatedUtc")
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("DisplayName")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsActive")
                         .HasColumnType("boolean");
@@ -1267,10 +1268,10 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Phone")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("SyberexSubject")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -1287,13 +1288,13 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Key")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("UpdatedUtc")
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Value")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -1310,22 +1311,22 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("ImageUrl")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsActive")
                         .HasColumnType("boolean");
 
                     b.Property<string>("LinkUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("integer");
 
                     b.Property<string>("Subtitle")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Title")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -1342,17 +1343,17 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("AddressLine")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("City")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("CreatedUtc")
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("FullName")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsDefault")
                         .HasColumnType("boolean");
@@ -1365,27 +1366,24 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Phone")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("PostalCode")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Province")
-                        .HasColumnType("text");
-
-                    b.Property<int?>("ShopUserId")
-                        .HasColumnType("integer");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("UserId")
                         .HasColumnType("integer");
 
                     b.HasKey("Id");
 
-                    b.HasIndex("ShopUserId");
+                    b.HasIndex("UserId");
 
                     b.ToTable("Addresses");
                 });
@@ -1605,7 +1603,9 @@ namespace WebApplication6.Shop.Data.Migrations
                 {
                     b.HasOne("WebApplication6.Shop.Domain.ShopUser", null)
                         .WithMany("Addresses")
-                        .HasForeignKey("ShopUserId");
+                        .HasForeignKey("UserId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
                 });
 
             modelBuilder.Entity("WebApplication6.Shop.Domain.CatalogProduct", b =>

@@ -12,6 +12,9 @@ namespace WebApplication6.Shop.Data.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.AlterDatabase()
+                .Annotation("Npgsql:PostgresExtension:citext", ",,");
+
             migrationBuilder.CreateTable(
                 name: "Categories",
                 columns: table => new
@@ -19,10 +22,10 @@ namespace WebApplication6.Shop.Data.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     ParentId = table.Column<int>(type: "integer", nullable: true),
-                    Name = table.Column<string>(type: "text", nullable: false),
-                    Slug = table.Column<string>(type: "text", nullable: false),
-                    ImageUrl = table.Column<string>(type: "text", nullable: true),
-                    IconEmoji = table.Column<string>(type: "text", nullable: true),
+                    Name = table.Column<string>(type: "citext", nullable: false),
+                    Slug = table.Column<string>(type: "citext", nullable: false),
+                    ImageUrl = table.Column<string>(type: "citext", nullable: true),
+                    IconEmoji = table.Column<string>(type: "citext", nullable: true),
                     IsActive = table.Column<bool>(type: "boolean", nullable: false),
                     ShowOnHome = table.Column<bool>(type: "boolean", nullable: false),
                     SortOrder = table.Column<int>(type: "integer", nullable: false)
@@ -44,12 +47,12 @@ namespace WebApplication6.Shop.Data.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     UserId = table.Column<int>(type: "integer", nullable: true),
-                    Name = table.Column<string>(type: "text", nullable: false),
-                    Email = table.Column<string>(type: "text", nullable: true),
-                    Phone = table.Column<string>(type: "text", nullable: true),
-                    Subject = table.Column<string>(type: "text", nullable: true),
-                    Message = table.Column<string>(type: "text", nullable: false),
-                    IpAddress = table.Column<string>(type: "text", nullable: true),
+                    Name = table.Column<string>(type: "citext", nullable: false),
+                    Email = table.Column<string>(type: "citext", nullable: true),
+                    Phone = table.Column<string>(type: "citext", nullable: true),
+                    Subject = table.Column<string>(type: "citext", nullable: true),
+                    Message = table.Column<string>(type: "citext", nullable: false),
+                    IpAddress = table.Column<string>(type: "citext", nullable: true),
                     IsRead = table.Column<bool>(type: "boolean", nullable: false),
                     CreatedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: false)
                 },
@@ -64,10 +67,10 @@ namespace WebApplication6.Shop.Data.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Slug = table.Column<string>(type: "text", nullable: false),
-                    Title = table.Column<string>(type: "text", nullable: false),
-                    Body = table.Column<string>(type: "text", nullable: false),
-                    MetaDescription = table.Column<string>(type: "text", nullable: true),
+                    Slug = table.Column<string>(type: "citext", nullable: false),
+                    Title = table.Column<string>(type: "citext", nullable: false),
+                    Body = table.Column<string>(type: "citext", nullable: false),
+                    MetaDescription = table.Column<string>(type: "citext", nullable: true),
                     IsPublished = table.Column<bool>(type: "boolean", nullable: false),
                     IsSystem = table.Column<bool>(type: "boolean", nullable: false),
                     ShowInFooter = table.Column<bool>(type: "boolean", nullable: false),
@@ -85,8 +88,8 @@ namespace WebApplication6.Shop.Data.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Code = table.Column<string>(type: "text", nullable: false),
-                    Title = table.Column<string>(type: "text", nullable: true),
+                    Code = table.Column<string>(type: "citext", nullable: false),
+                    Title = table.Column<string>(type: "citext", nullable: true),
                     Percent = table.Column<int>(type: "integer", nullable: false),
                     MaxDiscount = table.Column<decimal>(type: "numeric", nullable: false),
                     FixedAmount = table.Column<decimal>(type: "numeric", nullable: false),
@@ -126,7 +129,7 @@ namespace WebApplication6.Shop.Data.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Title = table.Column<string>(type: "text", nullable: false),
+                    Title = table.Column<string>(type: "citext", nullable: false),
                     StartHour = table.Column<int>(type: "integer", nullable: false),
                     EndHour = table.Column<int>(type: "integer", nullable: false),
                     ExtraCost = table.Column<decimal>(type: "numeric", nullable: false),
@@ -144,8 +147,8 @@ namespace WebApplication6.Shop.Data.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Title = table.Column<string>(type: "text", nullable: false),
-                    HtmlCode = table.Column<string>(type: "text", nullable: false),
+                    Title = table.Column<string>(type: "citext", nullable: false),
+                    HtmlCode = table.Column<string>(type: "citext", nullable: false),
                     SortOrder = table.Column<int>(type: "integer", nullable: false),
                     IsActive = table.Column<bool>(type: "boolean", nullable: false)
                 },
@@ -161,11 +164,11 @@ namespace WebApplication6.Shop.Data.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     OrderId = table.Column<long>(type: "bigint", nullable: true),
-                    Domain = table.Column<string>(type: "text", nullable: false),
-                    CustomerPhone = table.Column<string>(type: "text", nullable: true),
+                    Domain = table.Column<string>(type: "citext", nullable: false),
+                    CustomerPhone = table.Column<string>(type: "citext", nullable: true),
                     Days = table.Column<int>(type: "integer", nullable: false),
-                    Key = table.Column<string>(type: "text", nullable: false),
-                    Note = table.Column<string>(type: "text", nullable: true),
+                    Key = table.Column<string>(type: "citext", nullable: false),
+                    Note = table.Column<string>(type: "citext", nullable: true),
                     IsRevoked = table.Column<bool>(type: "boolean", nullable: false),
                     ExpiresUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
                     CreatedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: false)
@@ -181,7 +184,7 @@ namespace WebApplication6.Shop.Data.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Title = table.Column<string>(type: "text", nullable: false),
+                    Title = table.Column<string>(type: "citext", nullable: false),
                     Days = table.Column<int>(type: "integer", nullable: false),
                     PriceToman = table.Column<decimal>(type: "numeric", nullable: false),
                     SortOrder = table.Column<int>(type: "integer", nullable: false),
@@ -204,10 +207,10 @@ namespace WebApplication6.Shop.Data.Migrations
                     Gateway = table.Column<int>(type: "integer", nullable: false),
                     Amount = table.Column<decimal>(type: "numeric", nullable: false),
                     TrackingNumber = table.Column<long>(type: "bigint", nullable: false),
-                    PaymentToken = table.Column<string>(type: "text", nullable: true),
+                    PaymentToken = table.Column<string>(type: "citext", nullable: true),
                     IsSuccessful = table.Column<bool>(type: "boolean", nullable: false),
-                    RefId = table.Column<string>(type: "text", nullable: true),
-                    Message = table.Column<string>(type: "text", nullable: true),
+                    RefId = table.Column<string>(type: "citext", nullable: true),
+                    Message = table.Column<string>(type: "citext", nullable: true),
                     CreatedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: false)
                 },
                 constraints: table =>
@@ -221,8 +224,8 @@ namespace WebApplication6.Shop.Data.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Key = table.Column<string>(type: "text", nullable: false),
-                    Value = table.Column<string>(type: "text", nullable: true),
+                    Key = table.Column<string>(type: "citext", nullable: false),
+                    Value = table.Column<string>(type: "citext", nullable: true),
                     UpdatedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: false)
                 },
                 constraints: table =>
@@ -236,10 +239,10 @@ namespace WebApplication6.Shop.Data.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Title = table.Column<string>(type: "text", nullable: true),
-                    Subtitle = table.Column<string>(type: "text", nullable: true),
-                    ImageUrl = table.Column<string>(type: "text", nullable: false),
-                    LinkUrl = table.Column<string>(type: "text", nullable: true),
+                    Title = table.Column<string>(type: "citext", nullable: true),
+                    Subtitle = table.Column<string>(type: "citext", nullable: true),
+                    ImageUrl = table.Column<string>(type: "citext", nullable: false),
+                    LinkUrl = table.Column<string>(type: "citext", nullable: true),
                     SortOrder = table.Column<int>(type: "integer", nullable: false),
                     IsActive = table.Column<bool>(type: "boolean", nullable: false)
                 },
@@ -254,12 +257,12 @@ namespace WebApplication6.Shop.Data.Migrations
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    Phone = table.Column<string>(type: "text", nullable: false),
-                    DisplayName = table.Column<string>(type: "text", nullable: true),
-                    SyberexSubject = table.Column<string>(type: "text", nullable: true),
+                    Phone = table.Column<string>(type: "citext", nullable: false),
+                    DisplayName = table.Column<string>(type: "citext", nullable: true),
+                    SyberexSubject = table.Column<string>(type: "citext", nullable: true),
                     IsAdmin = table.Column<bool>(type: "boolean", nullable: false),
                     IsActive = table.Column<bool>(type: "boolean", nullable: false),
-                    AvatarUrl = table.Column<string>(type: "text", nullable: true),
+                    AvatarUrl = table.Column<string>(type: "citext", nullable: true),
                     CreatedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
                     LastLoginUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: true)
                 },
@@ -275,12 +278,12 @@ namespace WebApplication6.Shop.Data.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     CategoryId = table.Column<int>(type: "integer", nullable: true),
-                    Title = table.Column<string>(type: "text", nullable: false),
-                    Sku = table.Column<string>(type: "text", nullable: true),
-                    Brand = table.Column<string>(type: "text", nullable: true),
-                    ShortDescription = table.Column<string>(type: "text", nullable: true),
-                    Description = table.Column<string>(type: "text", nullable: true),
-                    MainImageUrl = table.Column<string>(type: "text", nullable: true),
+                    Title = table.Column<string>(type: "citext", nullable: false),
+                    Sku = table.Column<string>(type: "citext", nullable: true),
+                    Brand = table.Column<string>(type: "citext", nullable: true),
+                    ShortDescription = table.Column<string>(type: "citext", nullable: true),
+                    Description = table.Column<string>(type: "citext", nullable: true),
+                    MainImageUrl = table.Column<string>(type: "citext", nullable: true),
                     SuggestedPrice = table.Column<decimal>(type: "numeric", nullable: true),
                     MinOrderQuantity = table.Column<int>(type: "integer", nullable: false),
                     UnitPriceConsumer = table.Column<decimal>(type: "numeric", nullable: true),
@@ -308,14 +311,14 @@ namespace WebApplication6.Shop.Data.Migrations
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     UserId = table.Column<int>(type: "integer", nullable: true),
                     PlanId = table.Column<int>(type: "integer", nullable: false),
-                    Domain = table.Column<string>(type: "text", nullable: false),
+                    Domain = table.Column<string>(type: "citext", nullable: false),
                     Days = table.Column<int>(type: "integer", nullable: false),
                     Amount = table.Column<decimal>(type: "numeric", nullable: false),
-                    CustomerName = table.Column<string>(type: "text", nullable: true),
-                    CustomerPhone = table.Column<string>(type: "text", nullable: false),
+                    CustomerName = table.Column<string>(type: "citext", nullable: true),
+                    CustomerPhone = table.Column<string>(type: "citext", nullable: false),
                     Status = table.Column<int>(type: "integer", nullable: false),
                     PaymentTrackingNumber = table.Column<long>(type: "bigint", nullable: true),
-                    LicenseKey = table.Column<string>(type: "text", nullable: true),
+                    LicenseKey = table.Column<string>(type: "citext", nullable: true),
                     PaidUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     CreatedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: false)
                 },
@@ -337,27 +340,27 @@ namespace WebApplication6.Shop.Data.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     UserId = table.Column<int>(type: "integer", nullable: false),
-                    Title = table.Column<string>(type: "text", nullable: false),
-                    FullName = table.Column<string>(type: "text", nullable: false),
-                    Phone = table.Column<string>(type: "text", nullable: false),
-                    Province = table.Column<string>(type: "text", nullable: true),
-                    City = table.Column<string>(type: "text", nullable: true),
-                    AddressLine = table.Column<string>(type: "text", nullable: false),
-                    PostalCode = table.Column<string>(type: "text", nullable: true),
+                    Title = table.Column<string>(type: "citext", nullable: false),
+                    FullName = table.Column<string>(type: "citext", nullable: false),
+                    Phone = table.Column<string>(type: "citext", nullable: false),
+                    Province = table.Column<string>(type: "citext", nullable: true),
+                    City = table.Column<string>(type: "citext", nullable: true),
+                    AddressLine = table.Column<string>(type: "citext", nullable: false),
+                    PostalCode = table.Column<string>(type: "citext", nullable: true),
                     Latitude = table.Column<double>(type: "double precision", nullable: true),
                     Longitude = table.Column<double>(type: "double precision", nullable: true),
                     IsDefault = table.Column<bool>(type: "boolean", nullable: false),
-                    CreatedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
-                    ShopUserId = table.Column<int>(type: "integer", nullable: true)
+                    CreatedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_Addresses", x => x.Id);
                     table.ForeignKey(
-                        name: "FK_Addresses_Users_ShopUserId",
-                        column: x => x.ShopUserId,
+                        name: "FK_Addresses_Users_UserId",
+                        column: x => x.UserId,
                         principalTable: "Users",
-                        principalColumn: "Id");
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             migrationBuilder.CreateTable(
@@ -366,7 +369,7 @@ namespace WebApplication6.Shop.Data.Migrations
                 {
                     Id = table.Column<long>(type: "bigint", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    OrderNumber = table.Column<string>(type: "text", nullable: false),
+                    OrderNumber = table.Column<string>(type: "citext", nullable: false),
                     UserId = table.Column<int>(type: "integer", nullable: false),
                     Status = table.Column<int>(type: "integer", nullable: false),
                     SubTotal = table.Column<decimal>(type: "numeric", nullable: false),
@@ -376,19 +379,19 @@ namespace WebApplication6.Shop.Data.Migrations
                     InstallmentSurchargePercent = table.Column<decimal>(type: "numeric", nullable: false),
                     TotalAmount = table.Column<decimal>(type: "numeric", nullable: false),
                     CouponId = table.Column<int>(type: "integer", nullable: true),
-                    ReceiverName = table.Column<string>(type: "text", nullable: false),
-                    ReceiverPhone = table.Column<string>(type: "text", nullable: false),
-                    Province = table.Column<string>(type: "text", nullable: true),
-                    City = table.Column<string>(type: "text", nullable: true),
-                    AddressLine = table.Column<string>(type: "text", nullable: false),
-                    PostalCode = table.Column<string>(type: "text", nullable: true),
+                    ReceiverName = table.Column<string>(type: "citext", nullable: false),
+                    ReceiverPhone = table.Column<string>(type: "citext", nullable: false),
+                    Province = table.Column<string>(type: "citext", nullable: true),
+                    City = table.Column<string>(type: "citext", nullable: true),
+                    AddressLine = table.Column<string>(type: "citext", nullable: false),
+                    PostalCode = table.Column<string>(type: "citext", nullable: true),
                     Latitude = table.Column<double>(type: "double precision", nullable: true),
                     Longitude = table.Column<double>(type: "double precision", nullable: true),
                     DeliveryDate = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
-                    DeliveryWindowTitle = table.Column<string>(type: "text", nullable: true),
-                    Note = table.Column<string>(type: "text", nullable: true),
+                    DeliveryWindowTitle = table.Column<string>(type: "citext", nullable: true),
+                    Note = table.Column<string>(type: "citext", nullable: true),
                     PaymentTrackingNumber = table.Column<long>(type: "bigint", nullable: true),
-                    PaymentRefId = table.Column<string>(type: "text", nullable: true),
+                    PaymentRefId = table.Column<string>(type: "citext", nullable: true),
                     Gateway = table.Column<int>(type: "integer", nullable: true),
                     PaidUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     ExpiresUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: false),
@@ -412,23 +415,23 @@ namespace WebApplication6.Shop.Data.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     UserId = table.Column<int>(type: "integer", nullable: false),
-                    ShopName = table.Column<string>(type: "text", nullable: false),
-                    OwnerName = table.Column<string>(type: "text", nullable: false),
-                    NationalId = table.Column<string>(type: "text", nullable: false),
-                    Phone = table.Column<string>(type: "text", nullable: false),
-                    Province = table.Column<string>(type: "text", nullable: true),
-                    City = table.Column<string>(type: "text", nullable: true),
-                    Address = table.Column<string>(type: "text", nullable: true),
-                    PostalCode = table.Column<string>(type: "text", nullable: true),
-                    Iban = table.Column<string>(type: "text", nullable: true),
-                    LogoUrl = table.Column<string>(type: "text", nullable: true),
-                    BusinessLicenseUrl = table.Column<string>(type: "text", nullable: true),
-                    Description = table.Column<string>(type: "text", nullable: true),
+                    ShopName = table.Column<string>(type: "citext", nullable: false),
+                    OwnerName = table.Column<string>(type: "citext", nullable: false),
+                    NationalId = table.Column<string>(type: "citext", nullable: false),
+                    Phone = table.Column<string>(type: "citext", nullable: false),
+                    Province = table.Column<string>(type: "citext", nullable: true),
+                    City = table.Column<string>(type: "citext", nullable: true),
+                    Address = table.Column<string>(type: "citext", nullable: true),
+                    PostalCode = table.Column<string>(type: "citext", nullable: true),
+                    Iban = table.Column<string>(type: "citext", nullable: true),
+                    LogoUrl = table.Column<string>(type: "citext", nullable: true),
+                    BusinessLicenseUrl = table.Column<string>(type: "citext", nullable: true),
+                    Description = table.Column<string>(type: "citext", nullable: true),
                     Status = table.Column<int>(type: "integer", nullable: false),
                     CommissionPercent = table.Column<decimal>(type: "numeric", nullable: true),
                     MinOrderAmount = table.Column<decimal>(type: "numeric", nullable: false),
                     Balance = table.Column<decimal>(type: "numeric", nullable: false),
-                    RejectionReason = table.Column<string>(type: "text", nullable: true),
+                    RejectionReason = table.Column<string>(type: "citext", nullable: true),
                     ApprovedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     CreatedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: false)
                 },
@@ -450,7 +453,7 @@ namespace WebApplication6.Shop.Data.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     CatalogProductId = table.Column<int>(type: "integer", nullable: false),
-                    Url = table.Column<string>(type: "text", nullable: false),
+                    Url = table.Column<string>(type: "citext", nullable: false),
                     SortOrder = table.Column<int>(type: "integer", nullable: false)
                 },
                 constraints: table =>
@@ -471,8 +474,8 @@ namespace WebApplication6.Shop.Data.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     CatalogProductId = table.Column<int>(type: "integer", nullable: false),
-                    Name = table.Column<string>(type: "text", nullable: false),
-                    Value = table.Column<string>(type: "text", nullable: false),
+                    Name = table.Column<string>(type: "citext", nullable: false),
+                    Value = table.Column<string>(type: "citext", nullable: false),
                     SortOrder = table.Column<int>(type: "integer", nullable: false)
                 },
                 constraints: table =>
@@ -493,8 +496,8 @@ namespace WebApplication6.Shop.Data.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     CatalogProductId = table.Column<int>(type: "integer", nullable: false),
-                    Name = table.Column<string>(type: "text", nullable: false),
-                    Value = table.Column<string>(type: "text", nullable: false),
+                    Name = table.Column<string>(type: "citext", nullable: false),
+                    Value = table.Column<string>(type: "citext", nullable: false),
                     SortOrder = table.Column<int>(type: "integer", nullable: false)
                 },
                 constraints: table =>
@@ -517,13 +520,13 @@ namespace WebApplication6.Shop.Data.Migrations
                     SellerId = table.Column<int>(type: "integer", nullable: true),
                     CatalogProductId = table.Column<int>(type: "integer", nullable: true),
                     CategoryId = table.Column<int>(type: "integer", nullable: true),
-                    Title = table.Column<string>(type: "text", nullable: false),
-                    Slug = table.Column<string>(type: "text", nullable: false),
-                    Sku = table.Column<string>(type: "text", nullable: true),
-                    Brand = table.Column<string>(type: "text", nullable: true),
-                    ShortDescription = table.Column<string>(type: "text", nullable: true),
-                    Description = table.Column<string>(type: "text", nullable: true),
-                    MainImageUrl = table.Column<string>(type: "text", nullable: true),
+                    Title = table.Column<string>(type: "citext", nullable: false),
+                    Slug = table.Column<string>(type: "citext", nullable: false),
+                    Sku = table.Column<string>(type: "citext", nullable: true),
+                    Brand = table.Column<string>(type: "citext", nullable: true),
+                    ShortDescription = table.Column<string>(type: "citext", nullable: true),
+                    Description = table.Column<string>(type: "citext", nullable: true),
+                    MainImageUrl = table.Column<string>(type: "citext", nullable: true),
                     Price = table.Column<decimal>(type: "numeric", nullable: false),
                     DiscountPercent = table.Column<int>(type: "integer", nullable: false),
                     DiscountStartUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
@@ -568,15 +571,15 @@ namespace WebApplication6.Shop.Data.Migrations
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     OrderId = table.Column<long>(type: "bigint", nullable: false),
                     SellerId = table.Column<int>(type: "integer", nullable: true),
-                    SellerName = table.Column<string>(type: "text", nullable: false),
+                    SellerName = table.Column<string>(type: "citext", nullable: false),
                     Status = table.Column<int>(type: "integer", nullable: false),
                     SubTotal = table.Column<decimal>(type: "numeric", nullable: false),
                     ShippingCost = table.Column<decimal>(type: "numeric", nullable: false),
                     TotalAmount = table.Column<decimal>(type: "numeric", nullable: false),
                     CommissionAmount = table.Column<decimal>(type: "numeric", nullable: false),
                     PayoutAmount = table.Column<decimal>(type: "numeric", nullable: false),
-                    TrackingCode = table.Column<string>(type: "text", nullable: true),
-                    ShippingCarrier = table.Column<string>(type: "text", nullable: true),
+                    TrackingCode = table.Column<string>(type: "citext", nullable: true),
+                    ShippingCarrier = table.Column<string>(type: "citext", nullable: true),
                     ShippedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     ReceivedConfirmedByCustomer = table.Column<bool>(type: "boolean", nullable: false),
                     ReceivedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
@@ -607,10 +610,10 @@ namespace WebApplication6.Shop.Data.Migrations
                     SellerId = table.Column<int>(type: "integer", nullable: false),
                     Amount = table.Column<decimal>(type: "numeric", nullable: false),
                     Status = table.Column<int>(type: "integer", nullable: false),
-                    Iban = table.Column<string>(type: "text", nullable: true),
-                    RequestNote = table.Column<string>(type: "text", nullable: true),
-                    AdminNote = table.Column<string>(type: "text", nullable: true),
-                    BankTrackingCode = table.Column<string>(type: "text", nullable: true),
+                    Iban = table.Column<string>(type: "citext", nullable: true),
+                    RequestNote = table.Column<string>(type: "citext", nullable: true),
+                    AdminNote = table.Column<string>(type: "citext", nullable: true),
+                    BankTrackingCode = table.Column<string>(type: "citext", nullable: true),
                     RequestedByAdmin = table.Column<bool>(type: "boolean", nullable: false),
                     RequestedByUserId = table.Column<int>(type: "integer", nullable: true),
                     ProcessedByUserId = table.Column<int>(type: "integer", nullable: true),
@@ -636,7 +639,7 @@ namespace WebApplication6.Shop.Data.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     ProductId = table.Column<int>(type: "integer", nullable: false),
-                    Url = table.Column<string>(type: "text", nullable: false),
+                    Url = table.Column<string>(type: "citext", nullable: false),
                     SortOrder = table.Column<int>(type: "integer", nullable: false)
                 },
                 constraints: table =>
@@ -660,11 +663,11 @@ namespace WebApplication6.Shop.Data.Migrations
                     UserId = table.Column<int>(type: "integer", nullable: false),
                     ParentId = table.Column<long>(type: "bigint", nullable: true),
                     Rating = table.Column<int>(type: "integer", nullable: true),
-                    Comment = table.Column<string>(type: "text", nullable: false),
+                    Comment = table.Column<string>(type: "citext", nullable: false),
                     Status = table.Column<int>(type: "integer", nullable: false),
                     IsStaffReply = table.Column<bool>(type: "boolean", nullable: false),
                     IsVerifiedBuyer = table.Column<bool>(type: "boolean", nullable: false),
-                    RejectionReason = table.Column<string>(type: "text", nullable: true),
+                    RejectionReason = table.Column<string>(type: "citext", nullable: true),
                     ReviewedByUserId = table.Column<int>(type: "integer", nullable: true),
                     ReviewedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: true),
                     CreatedUtc = table.Column<DateTime>(type: "timestamp without time zone", nullable: false)
@@ -698,8 +701,8 @@ namespace WebApplication6.Shop.Data.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     ProductId = table.Column<int>(type: "integer", nullable: false),
-                    Name = table.Column<string>(type: "text", nullable: false),
-                    Value = table.Column<string>(type: "text", nullable: false),
+                    Name = table.Column<string>(type: "citext", nullable: false),
+                    Value = table.Column<string>(type: "citext", nullable: false),
                     SortOrder = table.Column<int>(type: "integer", nullable: false)
                 },
                 constraints: table =>
@@ -720,9 +723,9 @@ namespace WebApplication6.Shop.Data.Migrations
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
                     ProductId = table.Column<int>(type: "integer", nullable: false),
-                    AttributeName = table.Column<string>(type: "text", nullable: false),
-                    AttributeValue = table.Column<string>(type: "text", nullable: false),
-                    Sku = table.Column<string>(type: "text", nullable: true),
+                    AttributeName = table.Column<string>(type: "citext", nullable: false),
+                    AttributeValue = table.Column<string>(type: "citext", nullable: false),
+                    Sku = table.Column<string>(type: "citext", nullable: true),
                     PriceDelta = table.Column<decimal>(type: "numeric", nullable: false),
                     Stock = table.Column<int>(type: "integer", nullable: false),
                     IsActive = table.Column<bool>(type: "boolean", nullable: false),
@@ -749,9 +752,9 @@ namespace WebApplication6.Shop.Data.Migrations
                     SellerOrderId = table.Column<long>(type: "bigint", nullable: false),
                     ProductId = table.Column<int>(type: "integer", nullable: false),
                     VariantId = table.Column<int>(type: "integer", nullable: true),
-                    Title = table.Column<string>(type: "text", nullable: false),
-                    VariantLabel = table.Column<string>(type: "text", nullable: true),
-                    ImageUrl = table.Column<string>(type: "text", nullable: true),
+                    Title = table.Column<string>(type: "citext", nullable: false),
+                    VariantLabel = table.Column<string>(type: "citext", nullable: true),
+                    ImageUrl = table.Column<string>(type: "citext", nullable: true),
                     UnitPrice = table.Column<decimal>(type: "numeric", nullable: false),
                     Quantity = table.Column<int>(type: "integer", nullable: false),
                     TotalPrice = table.Column<decimal>(type: "numeric", nullable: false)
@@ -802,9 +805,9 @@ namespace WebApplication6.Shop.Data.Migrations
                 });
 
             migrationBuilder.CreateIndex(
-                name: "IX_Addresses_ShopUserId",
+                name: "IX_Addresses_UserId",
                 table: "Addresses",
-                column: "ShopUserId");
+                column: "UserId");
 
             migrationBuilder.CreateIndex(
                 name: "IX_CartItems_ProductId",

@@ -20,6 +20,7 @@ namespace WebApplication6.Shop.Data.Migrations
                 .HasAnnotation("ProductVersion", "10.0.15")
                 .HasAnnotation("Relational:MaxIdentifierLength", 63);
 
+            NpgsqlModelBuilderExtensions.HasPostgresExtension(modelBuilder, "citext");
             NpgsqlModelBuilderExtensions.UseIdentityByDefaultColumns(modelBuilder);
 
             modelBuilder.Entity("WebApplication6.Shop.Domain.CartItem", b =>
@@ -63,7 +64,7 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Brand")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("CategoryId")
                         .HasColumnType("integer");
@@ -72,29 +73,29 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Description")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsActive")
                         .HasColumnType("boolean");
 
                     b.Property<string>("MainImageUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("MinOrderQuantity")
                         .HasColumnType("integer");
 
                     b.Property<string>("ShortDescription")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Sku")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal?>("SuggestedPrice")
                         .HasColumnType("numeric");
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal?>("UnitPriceConsumer")
                         .HasColumnType("numeric");
@@ -131,7 +132,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Url")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -153,14 +154,14 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("integer");
 
                     b.Property<string>("Value")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -182,14 +183,14 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("integer");
 
                     b.Property<string>("Value")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -207,17 +208,17 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("IconEmoji")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("ImageUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsActive")
                         .HasColumnType("boolean");
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("ParentId")
                         .HasColumnType("integer");
@@ -227,7 +228,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Slug")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("integer");
@@ -251,27 +252,27 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Email")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("IpAddress")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsRead")
                         .HasColumnType("boolean");
 
                     b.Property<string>("Message")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Phone")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Subject")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("UserId")
                         .HasColumnType("integer");
@@ -291,7 +292,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Body")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsPublished")
                         .HasColumnType("boolean");
@@ -300,21 +301,21 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("boolean");
 
                     b.Property<string>("MetaDescription")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("ShowInFooter")
                         .HasColumnType("boolean");
 
                     b.Property<string>("Slug")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("integer");
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("UpdatedUtc")
                         .HasColumnType("timestamp without time zone");
@@ -334,7 +335,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Code")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime?>("ExpiresUtc")
                         .HasColumnType("timestamp without time zone");
@@ -361,7 +362,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Title")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("UsageLimit")
                         .HasColumnType("integer");
@@ -427,7 +428,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -444,7 +445,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("HtmlCode")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsActive")
                         .HasColumnType("boolean");
@@ -454,7 +455,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -473,14 +474,14 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("CustomerPhone")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("Days")
                         .HasColumnType("integer");
 
                     b.Property<string>("Domain")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("ExpiresUtc")
                         .HasColumnType("timestamp without time zone");
@@ -490,10 +491,10 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Key")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Note")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<long?>("OrderId")
                         .HasColumnType("bigint");
@@ -518,21 +519,21 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("CustomerName")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("CustomerPhone")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("Days")
                         .HasColumnType("integer");
 
                     b.Property<string>("Domain")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("LicenseKey")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime?>("PaidUtc")
                         .HasColumnType("timestamp without time zone");
@@ -578,7 +579,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -595,10 +596,10 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("AddressLine")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("City")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("CouponId")
                         .HasColumnType("integer");
@@ -610,7 +611,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("DeliveryWindowTitle")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal>("DiscountAmount")
                         .HasColumnType("numeric");
@@ -634,34 +635,34 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("double precision");
 
                     b.Property<string>("Note")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("OrderNumber")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime?>("PaidUtc")
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("PaymentRefId")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<long?>("PaymentTrackingNumber")
                         .HasColumnType("bigint");
 
                     b.Property<string>("PostalCode")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Province")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("ReceiverName")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("ReceiverPhone")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal>("ShippingCost")
                         .HasColumnType("numeric");
@@ -694,7 +695,7 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<long>("Id"));
 
                     b.Property<string>("ImageUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<long>("OrderId")
                         .HasColumnType("bigint");
@@ -710,7 +711,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal>("TotalPrice")
                         .HasColumnType("numeric");
@@ -722,7 +723,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("VariantLabel")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -757,19 +758,19 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("bigint");
 
                     b.Property<string>("Message")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<long?>("OrderId")
                         .HasColumnType("bigint");
 
                     b.Property<string>("PaymentToken")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("Purpose")
                         .HasColumnType("integer");
 
                     b.Property<string>("RefId")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<long>("TrackingNumber")
                         .HasColumnType("bigint");
@@ -788,7 +789,7 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Brand")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("CatalogProductId")
                         .HasColumnType("integer");
@@ -803,7 +804,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Description")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime?>("DiscountEndUtc")
                         .HasColumnType("timestamp without time zone");
@@ -824,7 +825,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("MainImageUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("MinOrderQuantity")
                         .HasColumnType("integer");
@@ -845,14 +846,14 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("numeric");
 
                     b.Property<string>("ShortDescription")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Sku")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Slug")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SoldCount")
                         .HasColumnType("integer");
@@ -862,7 +863,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal?>("UnitPriceConsumer")
                         .HasColumnType("numeric");
@@ -904,7 +905,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Url")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -923,7 +924,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Comment")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("CreatedUtc")
                         .HasColumnType("timestamp without time zone");
@@ -944,7 +945,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("RejectionReason")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("ReviewedByUserId")
                         .HasColumnType("integer");
@@ -979,7 +980,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Name")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("ProductId")
                         .HasColumnType("integer");
@@ -989,7 +990,7 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Value")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -1008,11 +1009,11 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("AttributeName")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("AttributeValue")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsActive")
                         .HasColumnType("boolean");
@@ -1024,7 +1025,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("Sku")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("integer");
@@ -1048,7 +1049,7 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("Address")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime?>("ApprovedUtc")
                         .HasColumnType("timestamp without time zone");
@@ -1057,10 +1058,10 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("numeric");
 
                     b.Property<string>("BusinessLicenseUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("City")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal?>("CommissionPercent")
                         .HasColumnType("numeric");
@@ -1069,41 +1070,41 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Description")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Iban")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("LogoUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal>("MinOrderAmount")
                         .HasColumnType("numeric");
 
                     b.Property<string>("NationalId")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("OwnerName")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Phone")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("PostalCode")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Province")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("RejectionReason")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("ShopName")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("Status")
                         .HasColumnType("integer");
@@ -1150,13 +1151,13 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("SellerName")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime?>("ShippedUtc")
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("ShippingCarrier")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal>("ShippingCost")
                         .HasColumnType("numeric");
@@ -1171,7 +1172,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("numeric");
 
                     b.Property<string>("TrackingCode")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -1191,19 +1192,19 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("AdminNote")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<decimal>("Amount")
                         .HasColumnType("numeric");
 
                     b.Property<string>("BankTrackingCode")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("CreatedUtc")
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Iban")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int?>("ProcessedByUserId")
                         .HasColumnType("integer");
@@ -1212,7 +1213,7 @@ namespace WebApplication6.Shop.Data.Migrations
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("RequestNote")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("RequestedByAdmin")
                         .HasColumnType("boolean");
@@ -1245,13 +1246,13 @@ namespace WebApplication6.Shop.Data.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.Property<string>("AvatarUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("CreatedUtc")
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("DisplayName")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsActive")
                         .HasColumnType("boolean");
@@ -1264,10 +1265,10 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Phone")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("SyberexSubject")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -1284,13 +1285,13 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Key")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("UpdatedUtc")
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("Value")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -1307,22 +1308,22 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("ImageUrl")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsActive")
                         .HasColumnType("boolean");
 
                     b.Property<string>("LinkUrl")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("SortOrder")
                         .HasColumnType("integer");
 
                     b.Property<string>("Subtitle")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Title")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.HasKey("Id");
 
@@ -1339,17 +1340,17 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("AddressLine")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("City")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<DateTime>("CreatedUtc")
                         .HasColumnType("timestamp without time zone");
 
                     b.Property<string>("FullName")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<bool>("IsDefault")
                         .HasColumnType("boolean");
@@ -1362,27 +1363,24 @@ namespace WebApplication6.Shop.Data.Migrations
 
                     b.Property<string>("Phone")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("PostalCode")
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Province")
-                        .HasColumnType("text");
-
-                    b.Property<int?>("ShopUserId")
-                        .HasColumnType("integer");
+                        .HasColumnType("citext");
 
                     b.Property<string>("Title")
                         .IsRequired()
-                        .HasColumnType("text");
+                        .HasColumnType("citext");
 
                     b.Property<int>("UserId")
                         .HasColumnType("integer");
 
                     b.HasKey("Id");
 
-                    b.HasIndex("ShopUserId");
+                    b.HasIndex("UserId");
 
                     b.ToTable("Addresses");
                 });
@@ -1602,7 +1600,9 @@ namespace WebApplication6.Shop.Data.Migrations
                 {
                     b.HasOne("WebApplication6.Shop.Domain.ShopUser", null)
                         .WithMany("Addresses")
-                        .HasForeignKey("ShopUserId");
+                        .HasForeignKey("UserId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
                 });
 
             modelBuilder.Entity("WebApplication6.Shop.Domain.CatalogProduct", b =>

@@ -227,6 +227,31 @@ public class AdminSiteTests(ShopApp app)
     }
 
     [Fact]
+    public async Task The_layout_shows_the_logo_slogan_and_footer_text_only_when_set()
+    {
+        var admin = await app.AddUserAsync(isAdmin: true);
+        var (logo, slogan, footer) = ("/uploads/" + ShopApp.Unique("logo") + ".png", ShopApp.Unique("شعار"), ShopApp.Unique("متن فوتر"));
+        async Task<string> SaveThenHome(string logoUrl, string sloganText, string footerText)
+        {
+            await using (var call = Call(admin, "Settings"))
+                await call.Controller.Settings(new Dictionary<string, string>
+                    { ["Site:Logo"] = logoUrl, ["Site:Slogan"] = sloganText, ["Site:FooterText"] = footerText }, default);
+            await using var home = app.Controller<HomeController>();
+            return WebUtility.HtmlDecode(await home.RenderAsync(await home.Controller.Index(default)));
+        }
+
+        var html = await SaveThenHome(logo, slogan, footer);
+        Assert.Contains($"<img src=\"{logo}\"", html);
+        Assert.Contains(slogan, html);
+        Assert.Contains(footer, html);
+
+        html = await SaveThenHome("", "", "");
+        Assert.DoesNotContain(logo, html);
+        Assert.DoesNotContain(slogan, html);
+        Assert.DoesNotContain(footer, html);
+    }
+
+    [Fact]
     public async Task The_test_sms_reaches_the_stand_in_and_a_bad_number_is_refused()
     {
         var admin = await app.AddUserAsync(isAdmin: true);

@@ -160,16 +160,28 @@ public class AccountTests(ShopApp app)
     }
 
     [Fact]
-    public async Task Editor_upload_by_an_admin_gives_its_url_and_a_buyer_is_refused()
+    public async Task Editor_upload_sits_under_the_html_fields_its_url_is_served_and_a_buyer_is_refused()
     {
         var admin = await app.AddUserAsync(isAdmin: true);
         var buyer = await app.AddUserAsync();
         IFormFile File() => new FormFile(new MemoryStream([0x89, 0x50, 0x4E, 0x47]), 0, 4, "file", "pic.png");
 
+        await using (var admins = app.Controller<AdminController>(admin))
+            foreach (var (action, target, page) in new (string, string, Func<AdminController, Task<IActionResult>>)[] {
+                ("EditPage", "Body", c => c.EditPage(0, default)), ("EditProduct", "Description", c => c.EditProduct(0, 0, default)),
+                ("EditCatalogProduct", "Description", c => c.EditCatalogProduct(0, default)) })
+            {
+                var html = await admins.Action(action).RenderAsync(await page(admins.Controller));
+                Assert.Contains($"<textarea id=\"{target}\"", html);
+                Assert.Contains($"<div class=\"editor-upload\" data-target=\"{target}\">", html);
+            }
+
         await using (var call = app.Controller<MediaController>(admin, "UploadEditorFile"))
         {
             var url = Json(await call.Controller.UploadEditorFile(File(), "IMAGE", default)).GetProperty("url").GetString()!;
             Assert.StartsWith("/uploads/editor/", url);
+            var served = await app.CreateClient().GetAsync(url);
+            Assert.Equal("image/png", served.Content.Headers.ContentType?.MediaType);
             var path = Path.Combine(call.Get<Microsoft.AspNetCore.Hosting.IWebHostEnvironment>().WebRootPath, url.TrimStart('/'));
             Assert.True(System.IO.File.Exists(path));
             System.IO.File.Delete(path);

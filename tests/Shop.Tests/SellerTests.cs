@@ -251,7 +251,9 @@ public class SellerTests(ShopApp app)
         await WithSettingAsync(SettingsService.Keys.SellersCatalogOnly, "false", async () =>
         {
             await using var call = app.Controller<SellerController>(user, "EditProduct");
-            Assert.Contains("name=\"Title\"", await Render(call, await call.Controller.EditProduct(0, 0, default)));
+            var form = await Render(call, await call.Controller.EditProduct(0, 0, default));
+            Assert.Contains("name=\"Title\"", form);
+            Assert.Contains("<div class=\"editor-upload\" data-target=\"Description\">", form);
             Assert.Equal("Products", Action(await call.Controller.EditProduct(free, null, default)));
             return 0;
         });

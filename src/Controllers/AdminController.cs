@@ -439,7 +439,7 @@ public class AdminController : ShopControllerBase
             return NotFound();
         }
 
-        if (id == 0)
+        if (category.Id == 0)
         {
             _db.Categories.Add(category);
         }
@@ -449,9 +449,12 @@ public class AdminController : ShopControllerBase
         // category's own id, so saving again without renaming keeps its slug and gets no "-2"
         // suffix.
         category.Slug = await EnsureCategorySlugAsync(string.IsNullOrWhiteSpace(slug) ? name : slug, category.Id, ct);
-        // A category cannot be its own parent; that value is cleared to null. On a new category Id
-        // is still 0, so a posted parentId of 0 also becomes null.
-        category.ParentId = parentId == category.Id ? null : parentId;
+        // A category cannot be its own parent or sit under one of its own subcategories (the
+        // breadcrumb would walk that loop for ever); that value is cleared to null. On a new
+        // category Id is still 0, so a posted parentId of 0 also becomes null.
+        var subtree = CategoryTree.SubtreeOf(category.Id,
+            CategoryTree.ChildrenOf(await _db.Categories.AsNoTracking().ToListAsync(ct)));
+        category.ParentId = parentId.HasValue && subtree.Contains(parentId.Value) ? null : parentId;
         category.IconEmoji = iconEmoji?.Trim();
         category.SortOrder = sortOrder;
         category.IsActive = isActive;
@@ -501,6 +504,14 @@ public class AdminController : ShopControllerBase
         if (hasChildren)
         {
             Error("ابتدا زیردسته‌ها را حذف یا جابه‌جا کنید.");
+            return RedirectToAction(nameof(Categories));
+        }
+
+        // Nor while products or catalog items still use it, whose foreign keys refuse the delete.
+        if (await _db.Products.AnyAsync(p => p.CategoryId == id, ct)
+            || await _db.CatalogProducts.AnyAsync(p => p.CategoryId == id, ct))
+        {
+            Error("ابتدا محصولات این دسته را به دستهٔ دیگری ببرید.");
             return RedirectToAction(nameof(Categories));
         }
 
@@ -755,8 +766,8 @@ public class AdminController : ShopControllerBase
         }
 
         // Codes are trimmed and upper-cased before the duplicate check and the save, so " summer10
-        // " and "SUMMER10" count as the same code. The duplicate check runs only when a coupon is
-        // created.
+        // " and "SUMMER10" count as the same code. The duplicate check skips only the coupon being
+        // edited.
         var code = input.Code.Trim().ToUpperInvariant();
         var coupon = input.Id > 0 ? await _db.Coupons.FirstOrDefaultAsync(c => c.Id == input.Id, ct) : new Coupon();
         if (coupon == null)
@@ -764,15 +775,15 @@ public class AdminController : ShopControllerBase
             return NotFound();
         }
 
-        if (input.Id == 0)
+        var dup = await _db.Coupons.AnyAsync(c => c.Code == code && c.Id != coupon.Id, ct);
+        if (dup)
         {
-            var dup = await _db.Coupons.AnyAsync(c => c.Code == code, ct);
-            if (dup)
-            {
-                Error("این کد قبلاً ثبت شده است.");
-                return RedirectToAction(nameof(Coupons));
-            }
+            Error("این کد قبلاً ثبت شده است.");
+            return RedirectToAction(nameof(Coupons));
+        }
 
+        if (coupon.Id == 0)
+        {
             _db.Coupons.Add(coupon);
         }
 
@@ -825,7 +836,7 @@ public class AdminController : ShopControllerBase
             return NotFound();
         }
 
-        if (input.Id == 0)
+        if (window.Id == 0)
         {
             _db.DeliveryWindows.Add(window);
         }

@@ -1,4 +1,7 @@
+using System.Data.Common;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage;
 using Parbad.Builder;
 using Parbad.Gateway.Mellat;
 using Parbad.Gateway.Saman;
@@ -91,7 +94,13 @@ public static class ParbadConfiguration
         // finishes.
         await using var scope = services.CreateAsyncScope();
         var context = scope.ServiceProvider.GetRequiredService<Parbad.Storage.EntityFrameworkCore.Context.ParbadDataContext>();
-        // This creates the schema when it is absent and never migrates an existing one.
-        await context.Database.EnsureCreatedAsync();
+        // This creates the schema when it is absent and never migrates an existing one. A database
+        // that already holds other tables (ShopDb as the fallback) gets nothing from it, so the
+        // payment tables are then created there when they are missing.
+        if (!await context.Database.EnsureCreatedAsync())
+        {
+            try { await context.Payments.AnyAsync(); }
+            catch (DbException) { await context.GetService<IRelationalDatabaseCreator>().CreateTablesAsync(); }
+        }
     }
 }

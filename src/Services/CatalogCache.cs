@@ -117,8 +117,8 @@ public class CatalogCache
     private async Task<object> BuildAsync<T>(string key, Func<Task<T>> factory)
         where T : class
     {
-        if (cache.TryGetValue(key, out T? existing) && existing is not null)
-            return existing;
+        if (cache.TryGetValue(key, out CacheEntry? existing) && existing != null)
+            return existing.Value;
 
         // The token is read before the factory runs. If InvalidateAsync fires while the factory is
         // running, the entry is linked to the already-cancelled token and expires at once, so data

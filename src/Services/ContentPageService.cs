@@ -132,7 +132,7 @@ public partial class ContentPageService
         }
 
         // Only a new page needs adding. A page that was loaded is already tracked.
-        if (input.Id == 0)
+        if (page.Id == 0)
         {
             _db.ContentPages.Add(page);
         }

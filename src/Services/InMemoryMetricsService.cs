@@ -9,7 +9,7 @@ namespace WebApplication6.Shop.Services
     public class InMemoryMetricsService : IMetricsService
     {
         private readonly ConcurrentDictionary<string, EndpointStat> _endpoints = new();
-        private readonly ConcurrentBag<SlowQueryInfo> _slowQueries = new();
+        private readonly ConcurrentQueue<SlowQueryInfo> _slowQueries = new();
         private readonly ConcurrentQueue<RequestTraceInfo> _traces = new();
         private readonly ConcurrentQueue<ErrorInfo> _errors = new();
 
@@ -20,6 +20,7 @@ namespace WebApplication6.Shop.Services
 
         private const int MaxTraceEntries = 100;
         private const int MaxErrorEntries = 100;
+        private const int MaxSlowQueryEntries = 100;
 
         public void RecordRequest(string path, string method, int statusCode, long elapsedMs, bool isException)
         {
@@ -65,13 +66,18 @@ namespace WebApplication6.Shop.Services
 
         public void RecordSlowQuery(string commandText, double durationMs, string? parameters = null)
         {
-            _slowQueries.Add(new SlowQueryInfo
+            _slowQueries.Enqueue(new SlowQueryInfo
             {
                 CommandText = commandText.Length > 2000 ? commandText[..2000] : commandText,
                 DurationMs = Math.Round(durationMs, 1),
                 Timestamp = DateTime.UtcNow,
                 Parameters = parameters
             });
+            // Same front trimming as traces, so only the newest 100 slow queries are kept.
+            while (_slowQueries.Count > MaxSlowQueryEntries)
+            {
+                _slowQueries.TryDequeue(out _);
+            }
         }
 
         public void RecordTrace(RequestTraceInfo info)

@@ -335,7 +335,8 @@ public class ProductAdminService
                 ? product.Variants.FirstOrDefault(v => v.Id == input.Id)
                 : null;
             // بازنویسی ردیف موجود به‌جای قطع و وصل مفهومی تنوع
-            entity ??= product.Variants.FirstOrDefault(v => v.Id > 0 && !claimed.Contains(v.Id)
+            // A stored variant whose own Id is submitted is left to that row.
+            entity ??= product.Variants.FirstOrDefault(v => v.Id > 0 && !keptIds.Contains(v.Id) && !claimed.Contains(v.Id)
                 && v.AttributeName.Equals(input.AttributeName.Trim(), StringComparison.OrdinalIgnoreCase)
                 && v.AttributeValue.Equals(input.AttributeValue.Trim(), StringComparison.OrdinalIgnoreCase));
             if (entity == null)

@@ -226,11 +226,23 @@ public class AdminCommerceTests(ShopApp app)
         Assert.Equal((123_000m, 4, true), (saved.Price, saved.Stock, saved.IsActive));
         Assert.Equal("قرمز", Assert.Single(saved.Variants).AttributeValue);
 
-        // Promoted, the product's own data becomes a catalog item it links to; its variant becomes an option.
+        // A new row listed before the stored one, which is renamed away from the new row's value, is a variant of its own.
+        var stored = saved.Variants.Single().Id;
+        await call.Controller.EditProduct(new ProductFormModel
+        {
+            Id = product.Id, SellerId = seller.Id, Title = product.Title, Price = 123_000, Stock = 4, IsActive = true,
+            VariantIds = [0, stored], VariantNames = ["رنگ", "رنگ"], VariantValues = ["قرمز", "آبی"], VariantStocks = [1, 2],
+        }, null, default);
+        var variants = await app.WithDbAsync(db => db.ProductVariants.AsNoTracking().Where(v => v.ProductId == product.Id).OrderBy(v => v.SortOrder).ToListAsync());
+        Assert.Equal([("قرمز", 1, true), ("آبی", 2, true)], variants.Select(v => (v.AttributeValue, v.Stock, v.IsActive)));
+        Assert.Equal(stored, variants[1].Id);
+
+        // Promoted, the product's own data becomes a catalog item it links to; its variants become options.
         await call.Controller.PromoteToCatalog(product.Id, null, default);
         var catalogId = (await app.WithDbAsync(db => db.Products.AsNoTracking().SingleAsync(p => p.Id == product.Id))).CatalogProductId;
         var catalog = await app.WithDbAsync(db => db.CatalogProducts.AsNoTracking().Include(c => c.Options).SingleAsync(c => c.Id == catalogId));
-        Assert.Equal((product.Title, "قرمز"), (catalog.Title, Assert.Single(catalog.Options).Value));
+        Assert.Equal(product.Title, catalog.Title);
+        Assert.Equal(["قرمز", "آبی"], catalog.Options.OrderBy(o => o.SortOrder).Select(o => o.Value));
 
         html = await Render(call.Action("EditProduct"), await call.Controller.EditProduct(product.Id, 0, default));
         Assert.Contains($"value=\"{product.Title}\"", html);

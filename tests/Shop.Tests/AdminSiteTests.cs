@@ -67,6 +67,11 @@ public class AdminSiteTests(ShopApp app)
         html = await call.RenderAsync(result);
         Assert.Contains(path, html);
         Assert.Contains($"<b class=\"total-requests\">{snapshot.TotalRequests:N0}</b>", html);
+
+        // Slow queries are kept newest first up to 100, so the oldest goes however slow it was.
+        for (var i = 0; i <= 100; i++)
+            metrics.RecordSlowQuery(i == 0 ? "SELECT oldest" : "SELECT newer", i == 0 ? 1e9 : 1);
+        Assert.DoesNotContain(metrics.GetSnapshot().SlowQueries, q => q.CommandText == "SELECT oldest");
     }
 
     [Fact]
@@ -332,6 +337,20 @@ public class AdminSiteTests(ShopApp app)
         await c.DeleteCategory(parent.Id, default);
         Assert.NotNull(Flash(call, "Error"));
         var child = await app.WithDbAsync(db => db.Categories.SingleAsync(x => x.ParentId == parent.Id));
+        // Nor may it be moved under its own subcategory.
+        await c.SaveCategory(parent.Id, name + " تازه", parent.Slug, child.Id, null, 4, false, true, null, false, default);
+        Assert.Null(await app.WithDbAsync(db => db.Categories.Where(x => x.Id == parent.Id).Select(x => x.ParentId).SingleAsync()));
+        // A category that products still use is kept, with a message.
+        var productId = await app.WithDbAsync(async db =>
+        {
+            var product = new Product { Title = "کالای دسته", Slug = ShopApp.Unique("cat"), Price = 1000, CategoryId = child.Id };
+            db.Products.Add(product);
+            await db.SaveChangesAsync();
+            return product.Id;
+        });
+        await c.DeleteCategory(child.Id, default);
+        Assert.True(await app.WithDbAsync(db => db.Categories.AnyAsync(x => x.Id == child.Id)));
+        await app.WithDbAsync(db => db.Products.Where(p => p.Id == productId).ExecuteDeleteAsync());
         await c.DeleteCategory(child.Id, default);
         await c.DeleteCategory(parent.Id, default);
         Assert.False(await app.WithDbAsync(db => db.Categories.AnyAsync(x => x.Id == parent.Id || x.Id == child.Id)));
@@ -443,6 +462,12 @@ public class AdminSiteTests(ShopApp app)
         coupon = await app.WithDbAsync(db => db.Coupons.AsNoTracking().SingleAsync(x => x.Id == coupon.Id));
         Assert.Equal(("تخفیف ویژه", 10, false), (coupon.Title, coupon.Percent, coupon.IsActive));
         Assert.Contains("تخفیف ویژه", await PageAsync(admin, "Coupons", x => x.Coupons(default)));
+        // Nor may another coupon be edited to take the same code.
+        var other = ShopApp.Unique("off").ToUpperInvariant();
+        await c.SaveCoupon(new Coupon { Code = other }, null, null, default);
+        var otherId = await app.WithDbAsync(db => db.Coupons.Where(x => x.Code == other).Select(x => x.Id).SingleAsync());
+        await c.SaveCoupon(new Coupon { Id = otherId, Code = code }, null, null, default);
+        Assert.Equal(other, await app.WithDbAsync(db => db.Coupons.Where(x => x.Id == otherId).Select(x => x.Code).SingleAsync()));
         await c.DeleteCoupon(coupon.Id, default);
         Assert.False(await app.WithDbAsync(db => db.Coupons.AnyAsync(x => x.Id == coupon.Id)));
 

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
@@ -13,6 +14,7 @@ using Providers;
 using Shop.Tests.Support;
 using WebApplication6.Shop.Controllers;
 using WebApplication6.Shop.Domain;
+using WebApplication6.Shop.Infrastructure;
 using WebApplication6.Shop.Infrastructure.Payment;
 using WebApplication6.Shop.Options;
 using WebApplication6.Shop.Services;
@@ -28,6 +30,17 @@ public class PaymentTests(ShopApp app)
         => WebUtility.HtmlDecode(await call.RenderAsync(result));
 
     private sealed record Outcome(IActionResult Result, string? Error);
+
+    [Fact]
+    public async Task With_only_the_shop_database_named_the_payment_store_makes_its_tables_there()
+    {
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:ShopDb"] = ShopApp.Db + "shop_test" }).Build();
+        await using var services = new ServiceCollection().AddShopParbad(configuration).BuildServiceProvider();
+        await services.EnsureParbadStorageAsync();
+        await using var scope = services.CreateAsyncScope();
+        Assert.False(await scope.ServiceProvider.GetRequiredService<ParbadDataContext>().Payments.AnyAsync());
+    }
 
     /// <summary>A PayController on the call's request, with some of its services replaced.</summary>
     private static PayController WithServices(ControllerCall<PayController> call, params object[] services)

@@ -68,7 +68,7 @@ public class AdminSiteTests(ShopApp app)
         Assert.Contains(path, html);
         Assert.Contains($"<b class=\"total-requests\">{snapshot.TotalRequests:N0}</b>", html);
 
-        // Slow queries are kept newest first up to 100, so the oldest goes however slow it was.
+        // Only the newest 100 slow queries are kept, so the oldest goes however slow it was.
         for (var i = 0; i <= 100; i++)
             metrics.RecordSlowQuery(i == 0 ? "SELECT oldest" : "SELECT newer", i == 0 ? 1e9 : 1);
         Assert.DoesNotContain(metrics.GetSnapshot().SlowQueries, q => q.CommandText == "SELECT oldest");

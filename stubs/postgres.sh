@@ -9,7 +9,12 @@ if ! command -v pg_ctlcluster >/dev/null 2>&1; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
 fi
 version=$(ls /etc/postgresql | sort -n | tail -1)
-pg_ctlcluster "$version" main start 2>/dev/null || true
+if ! pg_ctlcluster "$version" main status >/dev/null 2>&1; then
+  # A server stopped without a shutdown leaves its socket lock behind, and once its PID is
+  # reused the new server takes the lock for a live one and refuses to start.
+  rm -f /var/run/postgresql/.s.PGSQL.*.lock
+  pg_ctlcluster "$version" main start
+fi
 for _ in $(seq 1 30); do
   su postgres -c "psql -qtAc 'select 1'" >/dev/null 2>&1 && break
   sleep 1

@@ -9,9 +9,9 @@ if ! command -v pg_ctlcluster >/dev/null 2>&1; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
 fi
 version=$(ls /etc/postgresql | sort -n | tail -1)
-if ! pg_ctlcluster "$version" main status >/dev/null 2>&1; then
-  # A server stopped without a shutdown leaves its socket lock behind, and once its PID is
-  # reused the new server takes the lock for a live one and refuses to start.
+if pg_lsclusters -h | awk -v v="$version" '$1 == v && $2 == "main" { print $4 }' | grep -q down; then
+  # A server killed without a shutdown leaves its socket lock behind; while its PID is still
+  # held (unreaped, or reused) the new server takes the lock for a live one and refuses to start.
   rm -f /var/run/postgresql/.s.PGSQL.*.lock
   pg_ctlcluster "$version" main start
 fi

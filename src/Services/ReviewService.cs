@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Html;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Query;
 using WebApplication6.Shop.Data;
 using WebApplication6.Shop.Domain;
 using WebApplication6.Shop.Models;
@@ -23,58 +22,57 @@ public partial class ReviewService
         _settings = settings;
     }
 
-    public Task<bool> IsEnabledAsync(CancellationToken ct = default(CancellationToken))
+    public Task<bool> IsEnabledAsync(CancellationToken ct = default)
     {
         return _settings.GetBoolAsync("Reviews:Enabled", defaultValue: true, ct);
     }
 
-    public Task<bool> HasPurchasedAsync(int userId, int productId, CancellationToken ct = default(CancellationToken))
+    public Task<bool> HasPurchasedAsync(int userId, int productId, CancellationToken ct = default)
     {
-        return HasPurchasedAsync(userId, new int[1] { productId }, ct);
+        return HasPurchasedAsync(userId, new[] { productId }, ct);
     }
 
-    public Task<bool> HasPurchasedAsync(int userId, IReadOnlyCollection<int> productIds, CancellationToken ct = default(CancellationToken))
+    public Task<bool> HasPurchasedAsync(int userId, IReadOnlyCollection<int> productIds, CancellationToken ct = default)
     {
         // Copied to a list so the query gets a concrete collection for Contains.
         List<int> ids = productIds.ToList();
         return (from o in _db.Orders.AsNoTracking()
-            where o.UserId == userId && o.Status != OrderStatus.AwaitingPayment && o.Status != OrderStatus.Cancelled && o.Items.Any((OrderItem i) => ids.Contains(i.ProductId))
+            where o.UserId == userId && o.Status != OrderStatus.AwaitingPayment && o.Status != OrderStatus.Cancelled && o.Items.Any(i => ids.Contains(i.ProductId))
             select o).AnyAsync(ct);
     }
 
-    public async Task<ProductReviewsViewModel> GetForProductAsync(int productId, int? userId, IReadOnlyCollection<int>? siblingProductIds = null, CancellationToken ct = default(CancellationToken))
+    public async Task<ProductReviewsViewModel> GetForProductAsync(int productId, int? userId, IReadOnlyCollection<int>? siblingProductIds = null, CancellationToken ct = default)
     {
         // When sibling ids are given they replace productId entirely, and reviews, purchases and
         // the viewer's own reviews are pooled across all of them.
-        List<int> productIds = ((siblingProductIds != null && siblingProductIds.Count > 0) ? siblingProductIds.Distinct().ToList() : new List<int> { productId });
+        List<int> productIds = siblingProductIds != null && siblingProductIds.Count > 0 ? siblingProductIds.Distinct().ToList() : new List<int> { productId };
         bool enabled = await IsEnabledAsync(ct);
         bool buyersOnly = await _settings.GetBoolAsync("Reviews:BuyersOnly", defaultValue: false, ct);
-        List<ApprovedReview> list = (await (from r in _db.ProductReviews.AsNoTracking()
+        List<ApprovedReview> approved = await (from r in _db.ProductReviews.AsNoTracking()
             where productIds.Contains(r.ProductId) && r.Status == ReviewStatus.Approved
             orderby r.CreatedUtc
-            select new ApprovedReview(r.Id, r.ParentId, r.UserId, r.Rating, r.Comment, r.IsVerifiedBuyer, r.IsStaffReply, r.CreatedUtc, r.User.DisplayName, r.User.Phone, r.User.AvatarUrl)).ToListAsync(ct)).ToList();
+            select new ApprovedReview(r.Id, r.ParentId, r.UserId, r.Rating, r.Comment, r.IsVerifiedBuyer, r.IsStaffReply, r.CreatedUtc, r.User.DisplayName, r.User.Phone, r.User.AvatarUrl)).ToListAsync(ct);
         // Only approved rows are in the list, so replies under a review that is not approved are
         // never shown. Groups keep the ascending CreatedUtc order, so replies read oldest first.
-        Dictionary<long, IReadOnlyList<ReviewNode>> repliesByParent = (from g in from r in list
+        Dictionary<long, IReadOnlyList<ReviewNode>> repliesByParent = (from g in from r in approved
                 where r.ParentId.HasValue
                 group r by r.ParentId.Value
-            select g).ToDictionary((IGrouping<long, ApprovedReview> g) => g.Key, (IGrouping<long, ApprovedReview> g) => (IReadOnlyList<ReviewNode>)g.Select(ToNode).ToList());
-        List<ReviewNode> reviews = (from r in list
+            select g).ToDictionary(g => g.Key, g => (IReadOnlyList<ReviewNode>)g.Select(ToNode).ToList());
+        List<ReviewNode> reviews = (from r in approved
             where !r.ParentId.HasValue
             orderby r.CreatedUtc descending
-            select r).Select(delegate(ApprovedReview r)
+            select r).Select(r =>
         {
             ReviewNode reviewNode = ToNode(r);
             reviewNode.Replies = repliesByParent.GetValueOrDefault(r.Id, Array.Empty<ReviewNode>());
             return reviewNode;
         }).ToList();
         // Replies and unrated reviews are left out of the average, count and breakdown.
-        List<int> ratings = (from r in list
+        List<int> ratings = (from r in approved
             where !r.ParentId.HasValue && r.Rating.HasValue
             select r.Rating.Value).ToList();
         // Keys 1 to 5 are always present, with 0 for stars nobody gave.
-        IEnumerable<int> map = Enumerable.Range(1, 5);
-        Dictionary<int, int> breakdown = map.ToDictionary((int star) => star, (int star) => ratings.Count((int x) => x == star));
+        Dictionary<int, int> breakdown = Enumerable.Range(1, 5).ToDictionary(star => star, star => ratings.Count(x => x == star));
         bool viewerHasPurchased = false;
         bool viewerHasPending = false;
         bool viewerHasApproved = false;
@@ -91,29 +89,30 @@ public partial class ReviewService
 
         // Checks run in this order, so the first failing one supplies the reason. Disabled reviews
         // give no reason at all. A rejected review blocks nothing, so the viewer may write again.
-        var (canReview, cannotReviewReason) = ((!enabled) ? (false, (string?)null) : ((!userId.HasValue) ? (false, "برای ثبت نظر وارد حساب کاربری خود شوید.") : ((viewerHasPending) ? (false, "نظر شما ثبت شده و در انتظار تایید مدیر است.") : ((viewerHasApproved) ? (false, "شما قبلاً برای این کالا نظر ثبت کرده‌اید.") : ((buyersOnly && !viewerHasPurchased) ? (false, "فقط خریداران این کالا می‌توانند نظر ثبت کنند.") : (true, (string?)null))))));
-        ProductReviewsViewModel productReviewsViewModel = new ProductReviewsViewModel();
-        productReviewsViewModel.ProductId = productId;
-        productReviewsViewModel.Reviews = reviews;
-        // This view rounds to one decimal, while the stored average rounds to two. For ratings 5,
-        // 4 and 4 it shows 4.3 and stores 4.33.
-        productReviewsViewModel.RatingAverage = ((ratings.Count == 0) ? 0.0 : Math.Round(ratings.Average(), 1));
-        productReviewsViewModel.RatingCount = ratings.Count;
-        productReviewsViewModel.RatingBreakdown = breakdown;
-        productReviewsViewModel.IsEnabled = enabled;
-        productReviewsViewModel.CanReview = canReview;
-        productReviewsViewModel.IsSignedIn = userId.HasValue;
-        productReviewsViewModel.HasPurchased = viewerHasPurchased;
-        productReviewsViewModel.BuyersOnly = buyersOnly;
-        productReviewsViewModel.HasPendingReview = viewerHasPending;
-        productReviewsViewModel.AlreadyReviewed = viewerHasApproved;
-        productReviewsViewModel.CannotReviewReason = cannotReviewReason;
-        return productReviewsViewModel;
+        var (canReview, cannotReviewReason) = !enabled ? (false, (string?)null) : !userId.HasValue ? (false, "برای ثبت نظر وارد حساب کاربری خود شوید.") : viewerHasPending ? (false, "نظر شما ثبت شده و در انتظار تایید مدیر است.") : viewerHasApproved ? (false, "شما قبلاً برای این کالا نظر ثبت کرده‌اید.") : buyersOnly && !viewerHasPurchased ? (false, "فقط خریداران این کالا می‌توانند نظر ثبت کنند.") : (true, (string?)null);
+        return new ProductReviewsViewModel
+        {
+            ProductId = productId,
+            Reviews = reviews,
+            // This view rounds to one decimal, while the stored average rounds to two. For ratings 5,
+            // 4 and 4 it shows 4.3 and stores 4.33.
+            RatingAverage = ratings.Count == 0 ? 0.0 : Math.Round(ratings.Average(), 1),
+            RatingCount = ratings.Count,
+            RatingBreakdown = breakdown,
+            IsEnabled = enabled,
+            CanReview = canReview,
+            IsSignedIn = userId.HasValue,
+            HasPurchased = viewerHasPurchased,
+            BuyersOnly = buyersOnly,
+            HasPendingReview = viewerHasPending,
+            AlreadyReviewed = viewerHasApproved,
+            CannotReviewReason = cannotReviewReason
+        };
     }
 
-    public async Task<(bool Ok, bool Approved, string? Error)> SubmitAsync(int userId, int productId, long? parentId, int? rating, string? comment, bool isAdmin, CancellationToken ct = default(CancellationToken))
+    public async Task<(bool Ok, bool Approved, string? Error)> SubmitAsync(int userId, int productId, long? parentId, int? rating, string? comment, bool isAdmin, CancellationToken ct = default)
     {
-        if (!(await IsEnabledAsync(ct)))
+        if (!await IsEnabledAsync(ct))
         {
             return (Ok: false, Approved: false, Error: "ثبت نظر روی این فروشگاه غیرفعال است.");
         }
@@ -150,7 +149,7 @@ public partial class ReviewService
         if (!isStaff && product.SellerId.HasValue)
         {
             int sellerId = product.SellerId.Value;
-            isStaff = await _db.Sellers.AsNoTracking().AnyAsync((Seller s) => s.Id == sellerId && s.UserId == userId, ct);
+            isStaff = await _db.Sellers.AsNoTracking().AnyAsync(s => s.Id == sellerId && s.UserId == userId, ct);
         }
         long? resolvedParentId = null;
         if (parentId.HasValue)
@@ -193,7 +192,7 @@ public partial class ReviewService
                 return (Ok: false, Approved: false, Error: "شما قبلاً برای این کالا نظر ثبت کرده‌اید.");
             }
         }
-        ProductReview productReview = new ProductReview
+        ProductReview entity = new ProductReview
         {
             ProductId = productId,
             UserId = userId,
@@ -203,10 +202,9 @@ public partial class ReviewService
             IsVerifiedBuyer = await HasPurchasedAsync(userId, productId, ct),
             IsStaffReply = isStaff,
             Status = (isStaff ? ReviewStatus.Approved : ReviewStatus.Pending),
-            ReviewedUtc = (isStaff ? new DateTime?(DateTime.UtcNow) : null),
-            ReviewedByUserId = (isStaff ? new int?(userId) : null)
+            ReviewedUtc = isStaff ? DateTime.UtcNow : null,
+            ReviewedByUserId = isStaff ? userId : null
         };
-        ProductReview entity = productReview;
         _db.ProductReviews.Add(entity);
         await _db.SaveChangesAsync(ct);
         // Pending reviews do not count toward the rating until SetStatusAsync approves them.
@@ -219,27 +217,26 @@ public partial class ReviewService
 
     private static int? Clamp(int? rating)
     {
-        return ((rating > 0) ? new int?(Math.Clamp(rating.Value, 1, 5)) : ((int?)null));
+        return rating > 0 ? Math.Clamp(rating.Value, 1, 5) : null;
     }
 
-    public async Task<AdminReviewListViewModel> GetForAdminAsync(ReviewStatus? status, string? query, int page = 1, CancellationToken ct = default(CancellationToken))
+    public async Task<AdminReviewListViewModel> GetForAdminAsync(ReviewStatus? status, string? query, int page = 1, CancellationToken ct = default)
     {
-        // Pages start at 1. The literal 30 equals AdminPageSize, so page 3 skips 60 rows.
+        // Pages start at 1, so page 3 skips 60 rows.
         page = Math.Max(1, page);
         IQueryable<ProductReview> queryable = _db.ProductReviews.AsNoTracking().AsQueryable();
         if (status.HasValue)
         {
-            ReviewStatus status2 = status.Value;
-            queryable = queryable.Where((ProductReview r) => r.Status == status2);
+            queryable = queryable.Where(r => r.Status == status.Value);
         }
         if (!string.IsNullOrWhiteSpace(query))
         {
             string term = query.Trim();
-            queryable = queryable.Where((ProductReview r) => r.Comment.Contains(term) || r.Product.Title.Contains(term) || r.User.Phone.Contains(term) || (r.User.DisplayName != null && r.User.DisplayName.Contains(term)));
+            queryable = queryable.Where(r => r.Comment.Contains(term) || r.Product.Title.Contains(term) || r.User.Phone.Contains(term) || (r.User.DisplayName != null && r.User.DisplayName.Contains(term)));
         }
         // The total uses the status and search filters but not paging.
         int total = await queryable.CountAsync(ct);
-        List<AdminReviewRow> rows = (await (from r in queryable.OrderByDescending((ProductReview r) => r.Id).Skip((page - 1) * 30).Take(30)
+        List<AdminReviewRow> rows = (await (from r in queryable.OrderByDescending(r => r.Id).Skip((page - 1) * AdminPageSize).Take(AdminPageSize)
             select new
             {
                 Id = r.Id,
@@ -293,14 +290,14 @@ public partial class ReviewService
         };
     }
 
-    public Task<int> GetPendingCountAsync(CancellationToken ct = default(CancellationToken))
+    public Task<int> GetPendingCountAsync(CancellationToken ct = default)
     {
         return (from r in _db.ProductReviews
             where r.Status == ReviewStatus.Pending
             select r).CountAsync(ct);
     }
 
-    public async Task<(bool Ok, string? Error)> SetStatusAsync(long reviewId, ReviewStatus status, string? reason, int adminUserId, CancellationToken ct = default(CancellationToken))
+    public async Task<(bool Ok, string? Error)> SetStatusAsync(long reviewId, ReviewStatus status, string? reason, int adminUserId, CancellationToken ct = default)
     {
         ProductReview review = await (from r in _db.ProductReviews
             where r.Id == reviewId
@@ -319,10 +316,7 @@ public partial class ReviewService
         // separately from the SaveChangesAsync below.
         if (status != ReviewStatus.Approved && !review.ParentId.HasValue)
         {
-            await _db.ProductReviews.Where((ProductReview r) => r.ParentId == reviewId && r.Status == ReviewStatus.Approved).ExecuteUpdateAsync(delegate (UpdateSettersBuilder<ProductReview> s)
-            {
-                s.SetProperty((ProductReview r) => r.Status, ReviewStatus.Pending);
-            }, ct);
+            await _db.ProductReviews.Where(r => r.ParentId == reviewId && r.Status == ReviewStatus.Approved).ExecuteUpdateAsync(s => s.SetProperty(r => r.Status, ReviewStatus.Pending), ct);
         }
         await _db.SaveChangesAsync(ct);
         // Recalculated on every status change because approving or unapproving a top-level review
@@ -331,7 +325,7 @@ public partial class ReviewService
         return (Ok: true, Error: null);
     }
 
-    public async Task<(bool Ok, string? Error)> DeleteAsync(long reviewId, CancellationToken ct = default(CancellationToken))
+    public async Task<(bool Ok, string? Error)> DeleteAsync(long reviewId, CancellationToken ct = default)
     {
         var review = await (from r in _db.ProductReviews.AsNoTracking()
             where r.Id == reviewId
@@ -346,31 +340,28 @@ public partial class ReviewService
         }
         // Replies are removed before the review so no row is left pointing at a missing parent.
         // One pass is enough because replies are never nested.
-        await _db.ProductReviews.Where((ProductReview r) => r.ParentId == reviewId).ExecuteDeleteAsync(ct);
-        await _db.ProductReviews.Where((ProductReview r) => r.Id == reviewId).ExecuteDeleteAsync(ct);
+        await _db.ProductReviews.Where(r => r.ParentId == reviewId).ExecuteDeleteAsync(ct);
+        await _db.ProductReviews.Where(r => r.Id == reviewId).ExecuteDeleteAsync(ct);
         await RecalculateRatingAsync(review.ProductId, ct);
         return (Ok: true, Error: null);
     }
 
-    public async Task RecalculateRatingAsync(int productId, CancellationToken ct = default(CancellationToken))
+    public async Task RecalculateRatingAsync(int productId, CancellationToken ct = default)
     {
         // Only approved, rated, top-level reviews count. With none, the query returns null and the
         // product is reset to 0 and 0.
-        var item = await (from r in _db.ProductReviews.AsNoTracking()
+        var totals = await (from r in _db.ProductReviews.AsNoTracking()
             where r.ProductId == productId && r.ParentId == null && r.Status == ReviewStatus.Approved && r.Rating != null
             group r by r.ProductId into g
             select new
             {
                 Count = g.Count(),
-                Sum = g.Sum((ProductReview r) => r.Rating.Value)
+                Sum = g.Sum(r => r.Rating.Value)
             }).FirstOrDefaultAsync(ct);
-        int num = item?.Count ?? 0;
+        int count = totals?.Count ?? 0;
         // Sum 13 over 3 ratings gives 4.33.
-        double num2 = ((num == 0) ? 0.0 : Math.Round((double)item!.Sum / (double)num, 2));
-        await _db.Products.Where((Product p) => p.Id == productId).ExecuteUpdateAsync(delegate (UpdateSettersBuilder<Product> s)
-        {
-            s.SetProperty((Product p) => p.RatingAverage, num2).SetProperty((Product p) => p.RatingCount, num);
-        }, ct);
+        double average = count == 0 ? 0.0 : Math.Round((double)totals!.Sum / count, 2);
+        await _db.Products.Where(p => p.Id == productId).ExecuteUpdateAsync(s => s.SetProperty(p => p.RatingAverage, average).SetProperty(p => p.RatingCount, count), ct);
     }
 
     private static string DisplayName(string? displayName, string phone)

@@ -115,11 +115,11 @@ public class AccountController : ShopControllerBase
     public async Task<IActionResult> Addresses(CancellationToken ct)
     {
         // Projecting to an anonymous type keeps UserId and navigation properties out of the JSON.
-        var list = await _db.Addresses.AsNoTracking()
+        var addresses = await _db.Addresses.AsNoTracking()
             .Where(a => a.UserId == CurrentUserId)
             .OrderByDescending(a => a.IsDefault).ThenByDescending(a => a.Id)
             .ToListAsync(ct);
-        return Ok(list.Select(a => new
+        return Ok(addresses.Select(a => new
         {
             a.Id, a.Title, a.FullName, a.Phone, a.Province, a.City, a.AddressLine, a.PostalCode,
             a.Latitude, a.Longitude, a.IsDefault

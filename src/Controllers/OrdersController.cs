@@ -21,8 +21,8 @@ public class OrdersController : ShopControllerBase
     {
         // CurrentUserId!.Value throws if the signed-in user has no id; [Authorize] only ensures
         // someone is signed in.
-        var list = await _orders.GetUserOrdersAsync(CurrentUserId!.Value, ct);
-        return View(list);
+        var orders = await _orders.GetUserOrdersAsync(CurrentUserId!.Value, ct);
+        return View(orders);
     }
 
     public async Task<IActionResult> Details(long id, CancellationToken ct)

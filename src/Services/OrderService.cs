@@ -272,8 +272,8 @@ public class OrderService(ShopDbContext db, CartService cart, SettingsService se
         var sellerOrder = await db.SellerOrders.AsNoTracking().FirstOrDefaultAsync(s => s.Id == sellerOrderId, ct);
         // This holds the seller's user id, not the seller id. A seller order without a seller
         // never matches, so it fails the ownership check.
-        var sellerId = sellerOrder?.SellerId is null ? (int?)null : await db.Sellers.AsNoTracking().Where(s => s.Id == sellerOrder.SellerId).Select(s => (int?)s.UserId).FirstOrDefaultAsync(ct);
-        if (sellerOrder is null || sellerId != sellerUserId) return (false, "این سفارش متعلق به شما نیست.");
+        var ownerUserId = sellerOrder?.SellerId is null ? (int?)null : await db.Sellers.AsNoTracking().Where(s => s.Id == sellerOrder.SellerId).Select(s => (int?)s.UserId).FirstOrDefaultAsync(ct);
+        if (sellerOrder is null || ownerUserId != sellerUserId) return (false, "این سفارش متعلق به شما نیست.");
         if (sellerOrder.Status is SellerOrderStatus.Delivered or SellerOrderStatus.Cancelled) return (false, "وضعیت این سفارش اجازهٔ ثبت کد رهگیری نمی‌دهد.");
 
         // A non-paid or cancelled order must never be shipped.
@@ -303,11 +303,11 @@ public class OrderService(ShopDbContext db, CartService cart, SettingsService se
             .ExecuteUpdateAsync(s => s.SetProperty(o => o.Status, OrderStatus.Shipped), ct);
 
         // tell the buyer the parcel is on its way
-        var order2 = await db.Orders.AsNoTracking().Where(o => o.Id == sellerOrder.OrderId).Select(o => new { o.UserId, o.OrderNumber }).FirstAsync(ct);
+        var buyerOrder = await db.Orders.AsNoTracking().Where(o => o.Id == sellerOrder.OrderId).Select(o => new { o.UserId, o.OrderNumber }).FirstAsync(ct);
         var siteName = await settings.GetAsync("Site:Name", _shop.SiteName, ct);
-        var buyerPhone = await db.Users.AsNoTracking().Where(u => u.Id == order2.UserId).Select(u => u.Phone).FirstOrDefaultAsync(ct);
+        var buyerPhone = await db.Users.AsNoTracking().Where(u => u.Id == buyerOrder.UserId).Select(u => u.Phone).FirstOrDefaultAsync(ct);
         if (!string.IsNullOrWhiteSpace(buyerPhone))
-            messenger.Enqueue(buyerPhone, SyberexMessenger.BuildShippedMessage(siteName, order2.OrderNumber, code));
+            messenger.Enqueue(buyerPhone, SyberexMessenger.BuildShippedMessage(siteName, buyerOrder.OrderNumber, code));
         return (true, null);
     }
 

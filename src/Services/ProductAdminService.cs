@@ -386,13 +386,13 @@ public class ProductAdminService
 
         // The result is true only when a row was actually updated or deleted. An unknown id
         // returns false.
-        var changed2 = changed > 0;
-        if (changed2 && catalogCache != null)
+        var success = changed > 0;
+        if (success && catalogCache != null)
         {
             await catalogCache.InvalidateAsync(ct);
         }
 
-        return changed2;
+        return success;
     }
 
     public async Task<string> EnsureUniqueSlugAsync(string? source, int currentId, CancellationToken ct = default)

@@ -429,17 +429,17 @@ public class SellerFinanceService
             // No phone on the seller's user means no message, with nothing logged.
             if (s is null || string.IsNullOrWhiteSpace(s.Phone)) return;
 
-            var shopName = await _settings.GetAsync("Site:Name", _shop.SiteName, ct);
+            var siteName = await _settings.GetAsync("Site:Name", _shop.SiteName, ct);
             // The trailing slash is trimmed so the link never holds a double slash.
             var panel = _shop.BaseUrl.TrimEnd('/') + "/Seller/Finance";
             // Settled gets the payment text; any other status gets the rejection text, since only
             // those two statuses call this method.
             var body = s.Status == SettlementStatus.Settled
-                ? $"تسویه‌حساب فروشگاه «{s.ShopName}» در {shopName} انجام شد ✅\n\n" +
+                ? $"تسویه‌حساب فروشگاه «{s.ShopName}» در {siteName} انجام شد ✅\n\n" +
                   $"مبلغ: {s.Amount:N0} تومان\n" +
                   $"تاریخ واریز: {JalaliDate.ToJalaliDate(s.SettledDate)}\n" +
                   $"کد پیگیری بانکی: {s.BankTrackingCode}\n\n{panel}"
-                : $"درخواست تسویهٔ {s.Amount:N0} تومانی فروشگاه «{s.ShopName}» در {shopName} رد شد و " +
+                : $"درخواست تسویهٔ {s.Amount:N0} تومانی فروشگاه «{s.ShopName}» در {siteName} رد شد و " +
                   $"مبلغ به موجودی قابل تسویه برگشت.\n\nدلیل: {s.AdminNote ?? "نامشخص"}\n\n{panel}";
 
             _messenger.Enqueue(s.Phone, body);

@@ -107,13 +107,13 @@ public sealed class RazorViewWarmup
         // The shared _ViewStart.cshtml file plus every view in the chosen template's folder.
         foreach (var rel in new[] { Path.Combine("Templates", "_ViewStart.cshtml"), Path.Combine("Templates", templateId) })
         {
-            foreach (var po in EnumerateCshtml(rel)) TryAdd(set, po);
+            foreach (var path in EnumerateCshtml(rel)) TryAdd(set, path);
         }
 
         // Template counterparts of every view under /Views/ that the build knows about.
         var viewsFeature = new ViewsFeature();
         _parts.PopulateFeature(viewsFeature);
-        const string PrefixTemplatePath = "/Views/";
+        const string ViewsPrefix = "/Views/";
         const string TemplatesPrefix = "/Templates/";
         // For example, /Views/Home/Index.cshtml with template "x" becomes
         // /Templates/x/Views/Home/Index.cshtml. If no such file exists, its compile fails and is
@@ -121,7 +121,7 @@ public sealed class RazorViewWarmup
         foreach (var desc in viewsFeature.ViewDescriptors)
         {
             var p = desc.RelativePath?.Replace('\\', '/') ?? "";
-            if (p.StartsWith(PrefixTemplatePath, StringComparison.OrdinalIgnoreCase))
+            if (p.StartsWith(ViewsPrefix, StringComparison.OrdinalIgnoreCase))
                 TryAdd(set, TemplatesPrefix + templateId + p);
         }
 

@@ -243,7 +243,7 @@ public class CartService
         // amount with banker's rounding: 10% of 12345 is 1234.5, which becomes 1234.
         decimal discount = coupon.FixedAmount > 0
             ? coupon.FixedAmount
-            : Math.Round(subTotal * (decimal)coupon.Percent / 100m, 0);
+            : Math.Round(subTotal * coupon.Percent / 100m, 0);
 
         // The maximum applies only to percent coupons.
         if (coupon.FixedAmount <= 0 && coupon.MaxDiscount > 0)

@@ -44,7 +44,7 @@ public class InvoiceService
         // In download mode the fonts are inlined, so the saved file renders without fetching them.
         // The static fields share each font across instances. A missing file yields null, which is
         // not cached, so it is looked up again on the next call.
-        var model = new InvoiceViewModel
+        return new InvoiceViewModel
         {
             Order = order,
             SiteName = await _settings.GetAsync("Site:Name", _shopOptions.Value.SiteName, ct),
@@ -58,8 +58,6 @@ public class InvoiceService
             RegularFontDataUri = download ? _regularFont ??= ReadFont("Vazirmatn-Regular.woff2") : null,
             BoldFontDataUri = download ? _boldFont ??= ReadFont("Vazirmatn-Bold.woff2") : null,
         };
-
-        return model;
     }
 
     private string? ReadFont(string fileName)

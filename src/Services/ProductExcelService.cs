@@ -93,7 +93,7 @@ public class ProductExcelService
         WriteHeader(sheet, ProductColumns);
 
         // The first data row is HeaderRows + 1.
-        var row = 3; // first data row
+        var row = HeaderRows + 1; // first data row
         foreach (var p in products)
         {
             var col = 1;
@@ -131,7 +131,7 @@ public class ProductExcelService
         // A second sheet for variants: one row per variant, repeating the product key.
         var variantSheet = workbook.AddWorksheet(VariantsSheet);
         WriteHeader(variantSheet, VariantColumns);
-        var variantRow = 3;
+        var variantRow = HeaderRows + 1;
         foreach (var p in products)
         {
             foreach (var v in p.Variants.OrderBy(v => v.SortOrder))
@@ -387,7 +387,7 @@ public class ProductExcelService
                     : await ResolveCategoryAsync(categoryName, categories, ct);
 
                 // An empty Variants cell keeps the stored variants.
-                var parsedVariants = ParseVariants(Text(row, map, VariantsSheet), existing);
+                var parsedVariants = ParseVariants(Text(row, map, "Variants"), existing);
                 var variants = parsedVariants ?? ExistingVariantInputs(existing);
 
                 var input = new ProductInput
@@ -599,12 +599,12 @@ public class ProductExcelService
             if (resolvedId <= 0 && importId > 0) { numericUnknown++; continue; }
             if (resolvedId <= 0) { unresolved++; continue; }
 
-            if (!grouped.TryGetValue(resolvedId, out var list)) grouped[resolvedId] = list = new List<ProductVariantInput>();
+            if (!grouped.TryGetValue(resolvedId, out var variants)) grouped[resolvedId] = variants = new List<ProductVariantInput>();
 
             // A VariantId is only kept when the row's ProductId is the product it resolved to.
             var ownVariantId = importId == resolvedId ? (Int(row, map, "VariantId") ?? 0) : 0;
 
-            list.Add(new ProductVariantInput(
+            variants.Add(new ProductVariantInput(
                 ownVariantId,
                 attr, value,
                 Text(row, map, "Sku"),

@@ -44,7 +44,7 @@ namespace WebApplication6.Shop.Services
             }
         }
 
-        public async System.Threading.Tasks.Task<SyberexSendResult> SendCodeAsync(string phone, System.Threading.CancellationToken ct = default(System.Threading.CancellationToken))
+        public async Task<SyberexSendResult> SendCodeAsync(string phone, CancellationToken ct = default)
         {
             phone = (phone ?? "").Trim();
             if (!IsConfigured)
@@ -82,7 +82,7 @@ namespace WebApplication6.Shop.Services
             }
         }
 
-        public async System.Threading.Tasks.Task<SyberexVerifyResult> VerifyCodeAsync(string phone, string code, string requestId, System.Threading.CancellationToken ct = default(System.Threading.CancellationToken))
+        public async Task<SyberexVerifyResult> VerifyCodeAsync(string phone, string code, string requestId, CancellationToken ct = default)
         {
             phone = (phone ?? "").Trim();
             if (!IsConfigured)
